@@ -59,7 +59,7 @@ public class BigFps : MonoBehaviour
         var qual = Upscale.Level.Value == Upscale.Quality.UltraPerformance ? "Ultra Performance"
                  : Upscale.Level.Value == Upscale.Quality.Native ? (b == Upscale.Backend.DLSS ? "DLAA" : "Native AA")
                  : Upscale.Level.Value.ToString();
-        modeText = Upscale.Active && b != Upscale.Backend.OFF
+        modeText = Upscale.Active && b != Upscale.Backend.Off
             ? ((Upscale.Level.Value == Upscale.Quality.Native && b == Upscale.Backend.DLSS ? "DLAA" : $"{b} · {qual}")
                + (Upscale.FrameGenRunning ? " + frame generation" : ""))
             : "Vanilla rendering";

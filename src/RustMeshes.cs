@@ -7,6 +7,7 @@
  * whenever the native library reloads.
  */
 using System.Collections.Generic;
+using System.Linq;
 using BepInEx.Configuration;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -89,6 +90,53 @@ internal static class RustMeshes
         }
         supported[m] = ok;
         return ok;
+    }
+
+    /// Starts one native job over the lists (list i is group i): each source mesh is
+    /// registered once, each instance goes over with its submesh and transform. 0: not started.
+    public static unsafe ulong Start(List<List<CombineInstance>> lists)
+    {
+        var inst = new Native.RrInstance[lists.Sum(l => l.Count)];
+        int k = 0;
+        for (int g = 0; g < lists.Count; g++)
+            foreach (var ci in lists[g])
+            {
+                if (!registered.TryGetValue(ci.mesh, out int id) && (id = Register(ci.mesh)) < 0) return 0;
+                inst[k].mesh = id;
+                inst[k].submesh = ci.subMeshIndex;
+                inst[k].group = g;
+                // Matrix4x4's indexer is column-major, the order the native side reads.
+                for (int i = 0; i < 16; i++) inst[k].m[i] = ci.transform[i];
+                k++;
+            }
+        ulong h = 0;
+        fixed (Native.RrInstance* p = inst)
+            return Native.MeshCombineStart(p, inst.Length, lists.Count, &h) == 0 ? h : 0;
+    }
+
+    /// Copies a mesh's streams to the native side under the next id; -1 when it refuses it.
+    static unsafe int Register(Mesh m)
+    {
+        int id = registered.Count + 1, vc = m.vertexCount;
+        var counts = new int[m.subMeshCount];
+        var idx = new List<int>();
+        for (int s = 0; s < counts.Length; s++) { var part = m.GetIndices(s); counts[s] = part.Length; idx.AddRange(part); }
+        Vector3[] v = m.vertices, n = m.normals.Length == vc ? m.normals : null;
+        Vector4[] t = m.tangents.Length == vc ? m.tangents : null;
+        Color[] c = m.colors.Length == vc ? m.colors : null;
+        Vector2[] u = m.uv.Length == vc ? m.uv : null, u2 = m.uv2.Length == vc ? m.uv2 : null;
+        int[] ia = idx.ToArray();
+        int err;
+        fixed (Vector3* pv = v, pn = n)
+        fixed (Vector4* pt = t)
+        fixed (Color* pc = c)
+        fixed (Vector2* pu = u, pu2 = u2)
+        fixed (int* pcount = counts, pi = ia)
+            err = Native.MeshRegister(id, vc, (float*)pv, (float*)pn, (float*)pt, (float*)pc, (float*)pu, (float*)pu2,
+                counts.Length, pcount, (uint*)pi);
+        if (err != 0) return -1;
+        registered[m] = id;
+        return id;
     }
 
     /// 1 done, 0 still queued / working, -1 failed.

@@ -8,17 +8,17 @@ namespace BrileRio
     {
         private const string Gain = "#8FD19E", Cost = "#E3A869", Note = "#A9A39A";
 
-        public static string Make(string what, string[] gains, string[] costs = null, string note = null)
+        public static string Make(string what, string[] gain, string[] cost = null, string otherwise = null)
         {
             var s = new StringBuilder(what);
-            if ((gains != null && gains.Length > 0) || (costs != null && costs.Length > 0))
+            if ((gain != null && gain.Length > 0) || (cost != null && cost.Length > 0))
                 s.Append('\n');
-            if (gains != null)
-                foreach (var g in gains) s.Append("\n<color=" + Gain + ">+  " + g + "</color>");
-            if (costs != null)
-                foreach (var c in costs) s.Append("\n<color=" + Cost + ">−  " + c + "</color>");
-            if (!string.IsNullOrEmpty(note))
-                s.Append("\n\n<color=" + Note + "><size=90%>" + note + "</size></color>");
+            if (gain != null)
+                foreach (var g in gain) s.Append("\n<color=" + Gain + ">+  " + g + "</color>");
+            if (cost != null)
+                foreach (var c in cost) s.Append("\n<color=" + Cost + ">−  " + c + "</color>");
+            if (!string.IsNullOrEmpty(otherwise))
+                s.Append("\n\n<color=" + Note + "><size=90%>" + otherwise + "</size></color>");
             return s.ToString();
         }
 
