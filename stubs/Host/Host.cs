@@ -58,9 +58,11 @@ namespace StandIn
             // The loader's part: folders, the plug-in copied beside its native files, its PluginInfo.
             string plugins = Path.Combine(game, "BepInEx", "plugins", "BrileRio");
             Directory.CreateDirectory(plugins);
-            File.Copy(Path.Combine(AppContext.BaseDirectory, "BrileRio.dll"), Path.Combine(plugins, "BrileRio.dll"), true);
+            // Copied under another name and moved into place, so a library a run before loaded stays intact.
+            void Put(string from, string f) { File.Copy(from, Path.Combine(plugins, f + ".new"), true); File.Move(Path.Combine(plugins, f + ".new"), Path.Combine(plugins, f), true); }
+            Put(Path.Combine(AppContext.BaseDirectory, "BrileRio.dll"), "BrileRio.dll");
             foreach (var f in new[] { "libbravilor_performance.so", "BravilorUpscaler.dll" })
-                if (!args.Contains("--no-" + f)) File.Copy(Path.Combine(AppContext.BaseDirectory, "natives", f), Path.Combine(plugins, f), true);
+                if (!args.Contains("--no-" + f)) Put(Path.Combine(AppContext.BaseDirectory, "natives", f), f);
                 else File.Delete(Path.Combine(plugins, f));
             Paths.GameRootPath = game;
             BrileRioNative.Resolve(plugins);
