@@ -231,6 +231,8 @@ public class ZoneSystem : MonoBehaviour
     public Dictionary<Vector2s, LocationInstance> m_locationInstances = new Dictionary<Vector2s, LocationInstance>();
     Dictionary<Vector2s, GameObject> m_zones = new Dictionary<Vector2s, GameObject>();
     public bool LocationsGenerated { get; private set; }
+    /// <summary>Terrain edits saved with the world, applied to a zone's TerrainComp when it loads.</summary>
+    public static readonly Dictionary<Vector2s, Action<TerrainComp>> SavedEdits = new Dictionary<Vector2s, Action<TerrainComp>>();
 
     void Awake() => instance = this;
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -265,7 +267,8 @@ public class ZoneSystem : MonoBehaviour
                 if (m_zones.ContainsKey(z)) continue;
                 var root = new GameObject("Zone " + z);
                 root.transform.position = GetZonePos(z);
-                root.AddComponent<TerrainComp>();
+                var tc = root.AddComponent<TerrainComp>();
+                if (SavedEdits.TryGetValue(z, out var edit)) edit(tc);
                 root.AddComponent<Heightmap>();
                 m_zones[z] = root;
                 return true;

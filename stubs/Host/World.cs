@@ -58,6 +58,9 @@ namespace StandIn
             new WorldGenerator(1234);
             HeightmapBuilder.instance?.Dispose();
             new HeightmapBuilder();
+            ZoneSystem.SavedEdits.Clear();
+            ZoneSystem.SavedEdits[new Vector2s(0, 0)] = tc => { tc.Edit(32, new Vector2Int(10, 12), 3, 1.5f, new Color(1, 0, 0, 1)); tc.Edit(32, new Vector2Int(12, 12), 2, -0.5f, new Color(0, 1, 0, 1)); };
+            ZoneSystem.SavedEdits[new Vector2s(1, 0)] = tc => tc.Edit(32, new Vector2Int(30, 2), 4, 2f, new Color(0, 0, 1, 1));
 
             var piece = Prefab("wood_wall", 1f, typeof(Piece), typeof(WearNTear));
             Prefab("wood_pole", 0.2f, typeof(Piece), typeof(WearNTear));
