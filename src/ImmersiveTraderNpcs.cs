@@ -27,7 +27,7 @@ internal static class ImmersiveTraderNpcs
     /// <summary>
     /// Plugin id looked up in the loader's list; when it is absent, nothing is patched.
     /// </summary>
-    private const string ItGuid = "traderauthor.immersivetrader";
+    private const string ItGuid = "p0kahontazz.immersivetrader";
 
     private static Type tNpc;
     /// <summary>

@@ -22,7 +22,7 @@ namespace BrileRio;
 /// </summary>
 internal static class WeatherOverhaulCompat
 {
-    public const string Guid = "example.weatheroverhaul";
+    public const string Guid = "ru.ivest.weatheroverhaul";
     private const int Sky = 1, Clouds = 2, Fog = 4;
 
     private static bool looked, present;

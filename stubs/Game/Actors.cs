@@ -134,10 +134,15 @@ public class BaseAI : MonoBehaviour, IUpdateAI
         return true;
     }
 
-    /// <summary>A path search toward target: the game's costly part. Kept as the last result.</summary>
+    /// <summary>
+    /// A path toward target: the last result within a second, or for nearly the same target within
+    /// five; otherwise a search, the game's costly part, kept as the last result.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     bool FindPath(Vector3 target)
     {
+        float age = Time.time - m_lastFindPathTime;
+        if (m_lastFindPathTime > 0f && (age < 1f || age < 5f && Vector3.Distance(target, m_lastFindPathTarget) < 1f)) return m_lastFindPathResult;
         m_pathSearches++;
         m_lastFindPathTime = Time.time; m_lastFindPathTarget = target; m_lastFindPathResult = true;
         return true;
@@ -256,15 +261,42 @@ public class Smelter : MonoBehaviour, Interactable
 public class Fireplace : MonoBehaviour, Interactable
 {
     public int m_checks;
-    void Update() => CheckEnv();
+    /// <summary>The smoke it gives off while burning, a puff every half second.</summary>
+    public EffectList m_smokeEffects = new EffectList();
+    float m_smokeAt;
+    void Update()
+    {
+        CheckEnv();
+        if (Time.time < m_smokeAt) return;
+        m_smokeAt = Time.time + 0.5f;
+        m_smokeEffects.Create(transform.position + Vector3.up, Quaternion.identity);
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     void CheckEnv() => m_checks++;
 }
 
-/// <summary>A light that obeys the game's limits on lights and shadow casters.</summary>
+/// <summary>A light that obeys the game's limits: only the nearest m_lightLimit shine, the nearest m_shadowLimit cast shadows (-1: no limit).</summary>
 public class LightLod : MonoBehaviour
 {
     public static int m_lightLimit = -1, m_shadowLimit = -1;
+    static readonly List<LightLod> s_lights = new List<LightLod>();
+    Light m_light;
+    LightShadows m_shadows;
+    void Awake() { m_light = GetComponent<Light>(); m_shadows = m_light.shadows; s_lights.RemoveAll(l => !l); s_lights.Add(this); }
+    void OnDestroy() => s_lights.Remove(this);
+    /// <summary>The first light ranks them all by distance from the camera, once a frame.</summary>
+    void Update()
+    {
+        var cam = Camera.main;
+        if (s_lights[0] != this || cam == null) return;
+        int i = 0;
+        foreach (var l in s_lights.OrderBy(l => (l.transform.position - cam.transform.position).sqrMagnitude).ToList())
+        {
+            l.m_light.enabled = m_lightLimit < 0 || i < m_lightLimit;
+            l.m_light.shadows = m_shadowLimit < 0 || i < m_shadowLimit ? l.m_shadows : LightShadows.None;
+            i++;
+        }
+    }
 }
 
 public class EffectList
@@ -285,13 +317,18 @@ public class EffectList
     }
 }
 
+/// <summary>A smoke puff: gone after its time to live.</summary>
 public class Smoke : MonoBehaviour
 {
     static readonly List<Smoke> live = new List<Smoke>();
+    public float m_ttl = 10f;
+    float m_time;
+    void Update() { if ((m_time += Time.deltaTime) > m_ttl) Destroy(gameObject); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Awake() => live.Add(this);
     void OnDestroy() => live.Remove(this);
-    public static int GetTotalSmoke() => live.Count;
+    /// <summary>Live puffs (those of an ended world drop out).</summary>
+    public static int GetTotalSmoke() { live.RemoveAll(s => !s); return live.Count; }
 }
 
 public class ItemDrop : MonoBehaviour
@@ -303,7 +340,11 @@ public class ItemDrop : MonoBehaviour
         public int m_stack = 1, m_quality = 1;
         public SharedData m_shared = new SharedData();
         public class SharedData { public int m_maxStackSize = 1; public object m_buildPieces; }
+        public ItemData Clone() => (ItemData)MemberwiseClone();
     }
+
+    /// <summary>Each drop holds its own copy of the prefab's item, as the engine copies it.</summary>
+    void Awake() => m_itemData = m_itemData.Clone();
 
     /// <summary>Takes the stack saved in the drop's network data.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -317,6 +358,8 @@ public class ItemDrop : MonoBehaviour
 }
 
 public class Hud : MonoBehaviour { public static Hud instance; public CanvasGroup m_loadingScreen; void Awake() => instance = this; }
+/// <summary>The game's 3D view buffer: the rows it renders, the screen's height until a setting changes it.</summary>
+public class UpscaledFrameBuffer : MonoBehaviour { public static uint m_targetResolutionVertical; void Awake() => m_targetResolutionVertical = (uint)Screen.height; }
 public class EnvMan : MonoBehaviour { public static EnvMan instance; public Light m_dirLight; void Awake() => instance = this; }
 
 public class ClutterSystem : MonoBehaviour

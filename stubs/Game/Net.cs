@@ -92,6 +92,13 @@ public class ZDOMan
         return p != null && ZNetScene.InActiveArea(point, p.GetRefPos());
     }
 
+    /// <summary>The game's ownership pass, every two seconds: the server's own area, then each peer's.</summary>
+    public void ReleaseZDOS()
+    {
+        ReleaseNearbyZDOS(ZNet.instance.GetReferencePosition(), session);
+        foreach (var p in ZNet.instance.GetPeers()) ReleaseNearbyZDOS(p.GetRefPos(), p.m_uid);
+    }
+
     /// <summary>Releases the objects uid owns outside its area and takes free ones inside it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ReleaseNearbyZDOS(Vector3 refPosition, long uid)
@@ -144,6 +151,14 @@ public class ZNet : MonoBehaviour
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDestroy() { if (instance == this) instance = null; }
+    float releaseTimer;
+    void Update()
+    {
+        releaseTimer += Time.deltaTime;
+        if (releaseTimer < 2f || ZDOMan.instance == null || !IsServer()) return;
+        releaseTimer = 0f;
+        ZDOMan.instance.ReleaseZDOS();
+    }
 
     public bool IsServer() => Dedicated;
     public bool IsDedicated() => Dedicated;
@@ -196,6 +211,12 @@ public class ZRoutedRpc
         Sent.Add((target, name, a));
         if (a is ZPackage p) a = new ZPackage(p.GetArray());
         if (handlers.TryGetValue(name, out var h)) h(ZDOMan.GetSessionID(), a);
+    }
+    /// <summary>A call arriving from the peer sender (the other end, played by the host or a test).</summary>
+    public void Deliver(long sender, string name, object arg)
+    {
+        if (arg is ZPackage p) arg = new ZPackage(p.GetArray());
+        if (handlers.TryGetValue(name, out var h)) h(sender, arg);
     }
     public bool Has(string name) => handlers.ContainsKey(name);
 }

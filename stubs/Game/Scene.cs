@@ -24,7 +24,8 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null;
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
-    public void ResetZDO() => m_zdo = null;
+    /// <summary>Detaches the object; its data counts as not made, so it is made again when it comes back in range.</summary>
+    public void ResetZDO() { if (m_zdo != null) m_zdo.Created = false; m_zdo = null; }
 }
 
 public class ZNetScene : MonoBehaviour

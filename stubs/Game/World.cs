@@ -69,12 +69,13 @@ public class HeightmapBuilder
     object m_lock = new object();
     bool m_stop;
     readonly Thread m_builder;
-    /// <summary>Tiles built, by thread name, for a look at who built what.</summary>
+    /// <summary>Tiles built since this builder started, by thread name, for a look at who built what.</summary>
     public static readonly Dictionary<string, int> BuiltBy = new Dictionary<string, int>();
 
     public HeightmapBuilder()
     {
         instance = this;
+        lock (BuiltBy) BuiltBy.Clear();
         m_builder = new Thread(BuildThread) { IsBackground = true, Name = "Heightmap builder" };
         m_builder.Start();
     }
@@ -100,7 +101,7 @@ public class HeightmapBuilder
         }
     }
 
-    /// <summary>One tile's ground heights, (width+1)² of them, its base paint and corner biomes.</summary>
+    /// <summary>One tile's ground heights and base paint, (width+1)² of each, and its corner biomes.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Build(HMBuildData data)
     {
@@ -109,7 +110,7 @@ public class HeightmapBuilder
         var h = new List<float>(w * w);
         for (int j = 0; j < w; j++)
             for (int i = 0; i < w; i++) h.Add(data.m_worldGen.GetHeight(x0 + i * data.m_scale, z0 + j * data.m_scale));
-        var mask = new Color[data.m_width * data.m_width];
+        var mask = new Color[w * w];
         for (int k = 0; k < mask.Length; k++) mask[k] = new Color(0, 0, 0, 0);
         float x1 = x0 + data.m_width * data.m_scale, z1 = z0 + data.m_width * data.m_scale;
         data.m_cornerBiomes = new[] { data.m_worldGen.GetBiomeSector(x0, z0, false), data.m_worldGen.GetBiomeSector(x1, z0, false),
@@ -144,7 +145,7 @@ public class Heightmap : MonoBehaviour
     public List<float> m_heights;
     public Texture2D m_paintMask;
 
-    void Awake() => all.Add(this);
+    void Awake() { all.RemoveAll(h => !h); all.Add(this); }
     void OnDestroy() => all.Remove(this);
 
     /// <summary>Asks the builder each frame until the tile is there, then applies the saved edits.</summary>
@@ -154,7 +155,7 @@ public class Heightmap : MonoBehaviour
         var d = HeightmapBuilder.instance.RequestTerrainSync(transform.position, m_width, m_scale, m_isDistantLod, WorldGenerator.instance);
         if (d == null) return;
         m_heights = new List<float>(d.m_baseHeights);
-        m_paintMask = new Texture2D(m_width, m_width);
+        m_paintMask = new Texture2D(m_width + 1, m_width + 1);
         m_paintMask.SetPixels32(System.Array.ConvertAll(d.m_baseMask, c => (Color32)c));
         var tc = GetComponent<TerrainComp>();
         if (tc != null) tc.ApplyToHeightmap(m_paintMask, m_heights);
@@ -165,6 +166,7 @@ public class Heightmap : MonoBehaviour
     {
         foreach (var h in all)
         {
+            if (!h) continue;
             float half = h.m_width * h.m_scale * 0.5f; var c = h.transform.position;
             if (point.x >= c.x - half && point.x <= c.x + half && point.z >= c.z - half && point.z <= c.z + half) return h;
         }
@@ -173,7 +175,7 @@ public class Heightmap : MonoBehaviour
     public static Biome FindBiome(Vector3 point) => WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(point.x, point.z) : Biome.Meadows;
 }
 
-/// <summary>A tile's saved terrain edits: level and smooth deltas per height, paint per mask cell.</summary>
+/// <summary>A tile's saved terrain edits: level and smooth deltas and paint, per point of the (width+1)² grid.</summary>
 public class TerrainComp : MonoBehaviour
 {
     bool m_initialized;
@@ -188,7 +190,7 @@ public class TerrainComp : MonoBehaviour
         if (!m_initialized)
         {
             m_modifiedHeight = new bool[w * w]; m_levelDelta = new float[w * w]; m_smoothDelta = new float[w * w];
-            m_modifiedPaint = new bool[width * width]; m_paintMask = new Color[width * width];
+            m_modifiedPaint = new bool[w * w]; m_paintMask = new Color[w * w];
             m_initialized = true;
         }
         for (int j = cell.y - radius; j <= cell.y + radius; j++)
@@ -197,7 +199,7 @@ public class TerrainComp : MonoBehaviour
                 if (i < 0 || j < 0 || i >= w || j >= w) continue;
                 int k = j * w + i;
                 m_modifiedHeight[k] = true; m_levelDelta[k] += delta; m_smoothDelta[k] += delta * 0.25f;
-                if (i < width && j < width) { m_modifiedPaint[j * width + i] = true; m_paintMask[j * width + i] = paint; }
+                m_modifiedPaint[k] = true; m_paintMask[k] = paint;
             }
     }
 
@@ -320,6 +322,32 @@ public class DungeonGenerator : MonoBehaviour
     public List<SoftReference<GameObject>> m_rooms = new List<SoftReference<GameObject>>();
 
     public SoftReference<GameObject>[] GetAvailableRoomPrefabs() => m_rooms.ToArray();
+    /// <summary>Exact overlap tests made, for the host to read.</summary>
+    public static int m_exactTests;
+
+    /// <summary>
+    /// Lays out up to count rooms of the first room prefab from seed: each try puts one 1 to 3
+    /// room lengths beside a placed room, turned a quarter turn, and keeps it when it overlaps none.
+    /// </summary>
+    public void Generate(int seed, int count)
+    {
+        m_placedRooms.Clear();
+        var rnd = new System.Random(seed);
+        m_rooms[0].Load();
+        var prefab = m_rooms[0].Asset.GetComponent<Room>();
+        var dirs = new[] { new Vector3(1, 0, 0), new Vector3(-1, 0, 0), new Vector3(0, 0, 1), new Vector3(0, 0, -1) };
+        for (int i = 0; i < count * 10 && m_placedRooms.Count < count; i++)
+        {
+            var pos = m_placedRooms.Count == 0 ? transform.position
+                : m_placedRooms[rnd.Next(m_placedRooms.Count)].transform.position + dirs[rnd.Next(4)] * (prefab.m_size.x * rnd.Next(1, 4));
+            var rot = Quaternion.Euler(0f, 90f * rnd.Next(4), 0f);
+            if (TestCollision(prefab, pos, rot)) continue;
+            var room = Instantiate(prefab.gameObject, transform).GetComponent<Room>();
+            room.transform.SetPositionAndRotation(pos, rot);
+            m_placedRooms.Add(room);
+        }
+        m_rooms[0].Release();
+    }
 
     /// <summary>
     /// Whether a room placed at pos, turned by rot, would overlap a placed room. Rooms turn in
@@ -328,6 +356,7 @@ public class DungeonGenerator : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TestCollision(Room room, Vector3 pos, Quaternion rot)
     {
+        m_exactTests++;
         var a = Box(room.m_size, pos, rot);
         foreach (var p in m_placedRooms)
         {

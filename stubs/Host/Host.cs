@@ -32,6 +32,24 @@ namespace StandIn
     {
         /// <summary>The plug-in's GameObject of the last run, kept so tests can look at its components.</summary>
         public static GameObject Manager;
+        static readonly ManualLogSource Pages = new ManualLogSource("Pages");
+
+        /// <summary>Loads the stand-in plug-ins of an assembly beside the host, as the loader does.</summary>
+        static void LoadMods(string file)
+        {
+            var asm = System.Reflection.Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, file));
+            var load = typeof(Chainloader).GetMethod(nameof(Chainloader.Load));
+            foreach (var t in asm.GetTypes().Where(t => t.IsDefined(typeof(BepInPlugin), false)))
+                load.MakeGenericMethod(t).Invoke(null, new object[] { Manager, asm.Location });
+        }
+
+        /// <summary>Each run is a new start of the game: the plug-in's once-a-process look-ups of other mods start over.</summary>
+        static void FreshLookups()
+        {
+            foreach (var name in new[] { "BrileRio.WiresShadowsCompat", "BrileRio.WeatherOverhaulCompat" })
+                foreach (var f in typeof(BrileRio.Plugin).Assembly.GetType(name).GetFields(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public))
+                    if (!f.IsLiteral && !f.IsInitOnly) f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
+        }
 
         public static int Main(string[] args)
         {
@@ -44,7 +62,9 @@ namespace StandIn
         /// <summary>
         /// Options: --server (dedicated server, no graphics device), --frames N (default 120),
         /// --dir DIR (game folder, default ./game), --press KEY@FRAME (repeatable), --no-FILE (leaves a
-        /// native library out of the plug-in folder). The plug-in stays loaded until the next run; returns the log lines.
+        /// native library out of the plug-in folder), --mods (loads the stand-ins of Wire's Shadows, the trader add-on and the
+        /// weather mod first), --hd (loads Badger's HD textures and sky stand-in; once loaded it stays findable by type name), --pages (lists the settings pages' rows with their
+        /// values and active state after the frames). The plug-in stays loaded until the next run; returns the log lines.
         /// </summary>
         public static List<string> Run(params string[] args)
         {
@@ -79,6 +99,10 @@ namespace StandIn
             try
             {
                 Manager = new GameObject("BepInEx_Manager");
+                // The other mods load first, as BrileRio's soft dependencies.
+                if (args.Contains("--mods")) LoadMods("Mods.dll");
+                if (args.Contains("--hd")) LoadMods("HdTextures.dll");
+                FreshLookups();
                 Chainloader.Load<BrileRio.Plugin>(Manager, Path.Combine(plugins, "BrileRio.dll"));
 
                 // The game's part: the world, then the frames.
@@ -88,6 +112,9 @@ namespace StandIn
                     foreach (var key in presses[i]) StandInLoop.Press(key);
                     StandInLoop.Frame(1f / 60f);
                 }
+                if (args.Contains("--pages"))
+                    foreach (var page in BravilorCore.RhSettings.Pages)
+                        foreach (var l in page.Describe().TrimEnd('\n').Split('\n')) Pages.LogInfo(l);
             }
             finally
             {

@@ -25,6 +25,18 @@ namespace StandIn
             return m;
         }
 
+        /// <summary>A detailed model: a wavy n×n grid of quads of side s, two triangles each.</summary>
+        static Mesh Grid(int n, float s)
+        {
+            var m = new Mesh { name = "grid" };
+            var v = new List<Vector3>(); var idx = new List<int>();
+            for (int j = 0; j <= n; j++) for (int i = 0; i <= n; i++) v.Add(new Vector3(i * s, s * Mathf.Sin(i * .4f) * Mathf.Cos(j * .4f), j * s));
+            for (int j = 0; j < n; j++) for (int i = 0; i < n; i++) { int a = j * (n + 1) + i; idx.AddRange(new[] { a, a + n + 1, a + 1, a + 1, a + n + 1, a + n + 2 }); }
+            m.vertices = v.ToArray();
+            m.SetIndices(idx.ToArray(), MeshTopology.Triangles, 0);
+            return m;
+        }
+
         /// <summary>An inactive prefab named name with the components of kinds, a mesh when size is above 0.</summary>
         static GameObject Prefab(string name, float size, params System.Type[] kinds)
         {
@@ -64,17 +76,21 @@ namespace StandIn
 
             var piece = Prefab("wood_wall", 1f, typeof(Piece), typeof(WearNTear));
             Prefab("wood_pole", 0.2f, typeof(Piece), typeof(WearNTear));
-            Prefab("Greyling", 0.5f, typeof(Character), typeof(BaseAI));
+            Prefab("Greyling", 0.5f, typeof(Character), typeof(BaseAI), typeof(Animator));
             Prefab("Eikthyr", 2f, typeof(Character), typeof(BaseAI)).GetComponent<Character>().m_boss = true;
-            Prefab("Karve", 3f, typeof(Rigidbody), typeof(Ship));
+            Prefab("Karve", 3f, typeof(Rigidbody), typeof(Ship), typeof(Cloth));
             Prefab("barrel", 0.5f, typeof(Rigidbody), typeof(Floating));
             Prefab("sapling_carrot", 0.2f, typeof(Plant), typeof(Pickable));
             Prefab("smelter", 1f, typeof(Smelter));
-            Prefab("fire_pit", 1f, typeof(Fireplace));
+            // Another mod's decoration: detailed, with no far-away models of its own.
+            Prefab("mod_statue", 1f, typeof(Piece)).GetComponent<MeshFilter>().sharedMesh = Grid(28, .1f);
+            var fire = Prefab("fire_pit", 1f, typeof(Fireplace), typeof(ParticleSystem), typeof(Light), typeof(LightLod));
+            fire.GetComponent<Light>().shadows = LightShadows.Soft;
             var wood = Prefab("Wood", 0.2f, typeof(ItemDrop)).GetComponent<ItemDrop>();
             wood.m_itemData.m_shared.m_maxStackSize = 50;
             wood.m_itemData.m_stack = 10;
             var smoke = new GameObject("smoke_puff"); smoke.SetActive(false); smoke.AddComponent<ParticleSystem>(); smoke.AddComponent<Smoke>();
+            fire.GetComponent<Fireplace>().m_smokeEffects.m_effectPrefabs = new[] { smoke };
             var player = Prefab("Player", 0.5f, typeof(Player));
 
             Root = new GameObject("_GameMain");
@@ -108,6 +124,7 @@ namespace StandIn
                 Root.AddComponent<ClutterSystem>();
                 var cam = new GameObject("Main Camera") { tag = "MainCamera" };
                 cam.AddComponent<Camera>();
+                cam.AddComponent<UpscaledFrameBuffer>();
                 cam.transform.position = new Vector3(0, 2, -5);
             }
 

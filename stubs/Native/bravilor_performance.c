@@ -310,7 +310,7 @@ static void normalize3(float *v)
  * instance matrix (Unity's column-major layout, m[col * 4 + row]), and the chosen submesh's
  * indices offset by the group's vertex count so far. Positions use the full matrix, normals its
  * inverse transpose and tangents its 3x3 part, both normalized; tangent w is kept. Streams the
- * group has and this mesh lacks are left zero, colour white. */
+ * group has and this mesh lacks are left zero, as Unity's merge leaves them. */
 static void append(Group *g, const Mesh *src, const RrInstance *in)
 {
     const float *m = in->m;
@@ -339,10 +339,7 @@ static void append(Group *g, const Mesh *src, const RrInstance *in)
             normalize3(d);
             d[3] = t[3];
         }
-        if (g->ch & CH_COLOR) {
-            if (src->s[3]) memcpy(g->s[3] + o * 4, src->s[3] + v * 4, 4 * sizeof(float));
-            else for (int k = 0; k < 4; k++) g->s[3][o * 4 + k] = 1.0f;
-        }
+        if (g->ch & CH_COLOR && src->s[3]) memcpy(g->s[3] + o * 4, src->s[3] + v * 4, 4 * sizeof(float));
         for (int k = 4; k < 6; k++)
             if (g->ch & (1u << (k - 1)) && src->s[k]) memcpy(g->s[k] + o * 2, src->s[k] + v * 2, 2 * sizeof(float));
     }

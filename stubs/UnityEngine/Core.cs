@@ -439,9 +439,10 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>Ends the last run: its objects are destroyed as on leaving a scene.</summary>
         public static void Reset()
         {
-            foreach (var g in objects) g.dead = true;
+            foreach (var g in objects.ToList()) g.Kill();
             foreach (var b in behaviours) b.dead = true;
             objects.Clear(); behaviours.Clear(); doomed.Clear(); Drawn.Clear();
             held.Clear(); down.Clear(); pending.Clear();

@@ -1,0 +1,86 @@
+using System.IO;
+using System.Linq;
+using BravilorCore;
+using BrileRio;
+using BrileRio.Upscaler;
+using StandIn;
+using UnityEngine;
+using Xunit;
+
+/// <summary>The upscaler job: Upscale, its page, adaptive resolution and the FPS counter, in the host on a client.</summary>
+public class UpscalerTests
+{
+    static string Game(string name)
+    {
+        string d = Path.Combine(Path.GetTempPath(), "brilerio-tests", name);
+        if (Directory.Exists(d)) Directory.Delete(d, true);
+        return d;
+    }
+
+    static void Frames(int n, float dt = 1f / 60f) { for (int i = 0; i < n; i++) StandInLoop.Frame(dt); }
+
+    [Fact]
+    public void UpscaleSaysWhyNothingRunsAndAServerKeepsOnlyItsSettings()
+    {
+        string game = Game("upscale");
+        Host.Run("--dir", game, "--frames", "40");
+        Assert.NotNull(Host.Manager.GetComponent<Upscale>());
+        Assert.StartsWith("No Direct3D 11 or 12 device reached the upscaler plug-in", Upscale.Status);
+        Assert.False(Upscale.Active);
+        Assert.Equal(Upscale.Backend.Off, Upscale.Running);
+        Assert.InRange(Upscale.RealFps, 59f, 61f);
+
+        Upscale.Mode.Value = Upscale.Backend.Off;
+        Frames(30);
+        Assert.Equal("", Upscale.Status);
+
+        Host.Run("--dir", game, "--frames", "3", "--server");
+        Assert.Null(Host.Manager.GetComponent<Upscale>());
+        string cfg = File.ReadAllText(Path.Combine(game, "BepInEx", "config", "welnelix.brilerio.cfg"));
+        Assert.Contains("[Upscaler]", cfg);
+        Assert.Contains("Quality mode = Quality", cfg);
+        Assert.Contains("Dynamic target FPS = 120", cfg);
+    }
+
+    [Fact]
+    public void UpscalerPageListsItsRowsWithTheirActiveState()
+    {
+        Host.Run("--dir", Game("page"), "--frames", "40");
+        var page = RhSettings.Find("rr_upscaler");
+        var text = page.Describe();
+        Assert.Contains("Toggle \"Dynamic resolution\" [Upscaler.Dynamic resolution] = off", text);
+        Assert.Contains("Choice \"Frame generation\" [Upscaler.Frame generation] = Off {Off | AMD 2x} (inactive)", text);
+        Assert.Contains("Info \"\" = Running on DirectX 11", text);
+        Assert.True(page.Rows.Single(r => r.Label == "Dynamic resolution").Active);
+
+        Upscale.Mode.Value = Upscale.Backend.Off;
+        Assert.False(page.Rows.Single(r => r.Label == "Dynamic resolution").Active);
+    }
+
+    [Fact]
+    public void AdaptiveResLowersOnSlowFramesAndStaysOffWhileUpscaleIsActive()
+    {
+        Host.Run("--dir", Game("adaptive"), "--frames", "3");
+        AdaptiveRes.On.Value = true;
+        Frames(60, 1f / 30f);
+        Assert.True(AdaptiveRes.Scale < 0.95f);
+        Assert.True(UpscaledFrameBuffer.m_targetResolutionVertical < 1080);
+
+        Host.Manager.GetComponent<Upscale>().enabled = false;
+        Upscale.Active = true;
+        Frames(40, 1f / 30f);
+        Assert.Equal(1f, AdaptiveRes.Scale);
+        Assert.Equal(1080u, UpscaledFrameBuffer.m_targetResolutionVertical);
+        Upscale.Active = false;
+    }
+
+    [Fact]
+    public void BigFpsDrawsItsRateAndMode()
+    {
+        Host.Run("--dir", Game("bigfps"), "--frames", "3");
+        BigFps.On.Value = true;
+        Frames(40);
+        Assert.Contains("60 FPS", StandInLoop.Drawn);
+        Assert.Contains("Vanilla rendering", StandInLoop.Drawn);
+    }
+}
