@@ -122,7 +122,7 @@ public class NetworkTests
             int ran = pieces.Sum(w => w.m_supportUpdates);
             int before = ManualLogSource.Lines.Length;
             StandInWorld.Unload();
-            var summary = ManualLogSource.Lines.Skip(before).Single(l => l.Contains("settled pieces") || l.Contains("Skip settled"));
+            var summary = ManualLogSource.Lines.Skip(before).LastOrDefault(l => l.Contains("Shadow (settled pieces): ") || l.Contains("Skip settled pieces: ")) ?? "";
             if (shadow)
                 Assert.Matches($@"Shadow \(settled pieces\): {ran} support runs, [1-9]\d* would have been skipped, 0 of those differed", summary);
             else

@@ -5,6 +5,7 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using BrileRio;
 using StandIn;
+using UnityEngine.Rendering;
 using Xunit;
 
 /// <summary>Terrain, loading, settings pages, presets and the other mods' compat, through the host.</summary>
@@ -95,12 +96,19 @@ public class WorldTests
     }
 
     [Fact]
-    public void PreloadKeepsLocationsAndRoomsLoadedAndStartsOverNextWorld()
+    public void PreloadLoadsPlacesAheadOrKeepsThemAllAndStartsOverNextWorld()
     {
+        // Automatic: predictive, places near and ahead loaded while the world runs, let go when it closes.
+        var log = Host.Run("--dir", Game("predictive"), "--frames", "30");
+        Assert.Contains("[Info:Loading] Preloading nearby places: 100%", log);
+        int before = ManualLogSource.Lines.Length;
+        StandInWorld.Unload();
+        Assert.Contains(ManualLogSource.Lines.Skip(before), l => Regex.IsMatch(l, @"Predictive preload: [1-9]\d* places loaded ahead"));
+
         string game = Game("preload", "[Loading]\nPreload locations and dungeons (mode) = On\n");
         for (int world = 0; world < 2; world++)
         {
-            var log = Host.Run("--dir", game, "--frames", "30");
+            log = Host.Run("--dir", game, "--frames", "30");
             Assert.Contains("[Info:Loading] Preloading locations and dungeons: 100%", log);
             // Three locations and three dungeon rooms held; the shader warm-up comes again once ZNet.OnDestroy has cleared the world's state.
             Assert.Contains(log, l => l.StartsWith("[Info:BrileRio] Preload: 6 locations and dungeon rooms kept loaded") && l.Contains("shaders warmed"));
@@ -173,7 +181,7 @@ public class WorldTests
     }
 
     [Fact]
-    public void TraderAndWeatherModsAreUsedWhenPresentAndTheGamesAnswerStandsWithout()
+    public void TraderWeatherAndShadowModsAreUsedWhenPresentAndTheGamesAnswerStandsWithout()
     {
         foreach (bool present in new[] { false, true })
         {
@@ -197,6 +205,14 @@ public class WorldTests
             Assert.Equal(present, WeatherOverhaulCompat.DrawsClouds);
             var weather = Host.Manager.GetComponent<WeatherOverhaul.Plugin>();
             Assert.Equal(present, present && WeatherOverhaulCompat.IsOwnTexture(weather.Texture("clouds")));
+
+            // Wire's Shadows: a piece it hides counts as casting shadows; handed back, it is asked to show it again.
+            var wall = new UnityEngine.GameObject("wall").AddComponent<UnityEngine.MeshRenderer>();
+            WiresShadows.Occlusion.Hide(wall);
+            Assert.Equal(present, WiresShadowsCompat.Hides(wall));
+            WiresShadowsCompat.HandedBack(wall);
+            WiresShadowsCompat.HandBackDone();
+            Assert.Equal(present ? ShadowCastingMode.On : ShadowCastingMode.ShadowsOnly, wall.shadowCastingMode);
         }
     }
 

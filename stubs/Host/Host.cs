@@ -63,7 +63,7 @@ namespace StandIn
         /// Options: --server (dedicated server, no graphics device), --frames N (default 120),
         /// --dir DIR (game folder, default ./game), --press KEY@FRAME (repeatable), --no-FILE (leaves a
         /// native library out of the plug-in folder), --mods (loads the stand-ins of Wire's Shadows, the trader add-on and the
-        /// weather mod first), --hd (loads Badger's HD textures and sky stand-in; once loaded it stays findable by type name), --pages (lists the settings pages' rows with their
+        /// weather mod first), --hd (loads the stand-in of Badger's HD textures, HD terrain and sky; once loaded it stays findable by type name), --pages (lists the settings pages' rows with their
         /// values and active state after the frames). The plug-in stays loaded until the next run; returns the log lines.
         /// </summary>
         public static List<string> Run(params string[] args)
@@ -111,6 +111,8 @@ namespace StandIn
                 {
                     foreach (var key in presses[i]) StandInLoop.Press(key);
                     StandInLoop.Frame(1f / 60f);
+                    // A frame takes real time: the game's threads (terrain building) get theirs between frames.
+                    System.Threading.Thread.Sleep(1);
                 }
                 if (args.Contains("--pages"))
                     foreach (var page in BravilorCore.RhSettings.Pages)

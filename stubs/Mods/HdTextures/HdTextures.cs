@@ -207,7 +207,8 @@ namespace ValheimHDTerrain
                             using (var w = new BinaryWriter(File.Create(Path.Combine(folder, name))))
                             { w.Write(px); for (int k = 0; k < px * px * 4; k++) w.Write((byte)(k * (i + 3) % 256)); }
             }
-            if (BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("welnelix.brilerio")) AppDomain.CurrentDomain.SetData("Bravilor.HDTerrainHeld", "held");
+            if (File.Exists(Path.Combine(Paths.PluginPath, "BrileRio", "BrileRio.dll"))) AppDomain.CurrentDomain.SetData("Bravilor.HDTerrainHeld", "held");
+            else CreateTerrainArrays();
         }
 
         /// <summary>A tile image: its side, then RGBA bytes.</summary>
