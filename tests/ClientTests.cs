@@ -11,13 +11,20 @@ using Xunit;
 /// <summary>Runs the host on a client in a fresh game folder, then more frames, and turns a setting on and off.</summary>
 static class Client
 {
-    public static List<string> Run(string name, int frames = 120, params string[] more)
+    /// <summary>A fresh game folder named name, its config file starting with cfg when given.</summary>
+    public static string Game(string name, string cfg = null)
     {
-        string d = Path.Combine(Path.GetTempPath(), "brilerio-tests", name);
+        string d = Path.Combine(Path.GetTempPath(), "brilerio-tests", name), c = Path.Combine(d, "BepInEx", "config");
         if (Directory.Exists(d)) Directory.Delete(d, true);
-        return Host.Run(new[] { "--dir", d, "--frames", frames.ToString() }.Concat(more).ToArray());
+        if (cfg == null) return d;
+        Directory.CreateDirectory(c);
+        File.WriteAllText(Path.Combine(c, "welnelix.brilerio.cfg"), cfg);
+        return d;
     }
-    public static void Frames(int n, float dt = 1f / 60f) { for (int i = 0; i < n; i++) StandInLoop.Frame(dt); }
+    public static List<string> Run(string name, int frames = 120, params string[] more) =>
+        Host.Run(new[] { "--dir", Game(name), "--frames", frames.ToString() }.Concat(more).ToArray());
+    /// <summary>Frames a millisecond apart at least, so the builder threads keep up as they do between real frames.</summary>
+    public static void Frames(int n, float dt = 1f / 60f) { for (int i = 0; i < n; i++) { StandInLoop.Frame(dt); System.Threading.Thread.Sleep(1); } }
     public static T[] All<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None);
     /// <summary>The component of each of the world's objects named prefab, nearest the origin first.</summary>
     public static T[] Of<T>(string prefab) where T : Component =>

@@ -9,17 +9,11 @@ using SoftReferenceableAssets;
 using StandIn;
 using UnityEngine;
 using Xunit;
+using static Client;
 
 /// <summary>The native helper library (libbravilor_performance.so) and the jobs that run through it.</summary>
 public class NativeTests
 {
-    static string Game(string name)
-    {
-        string d = Path.Combine(Path.GetTempPath(), "brilerio-tests", name);
-        if (Directory.Exists(d)) Directory.Delete(d, true);
-        return d;
-    }
-    static void Frames(int n) { for (int i = 0; i < n; i++) StandInLoop.Frame(1f / 60f); }
     static string Loaded(List<string> log) => log.Last(l => l.Contains(" loaded. Native library: "));
 
     [Fact]

@@ -6,21 +6,11 @@ using BrileRio;
 using StandIn;
 using UnityEngine;
 using Xunit;
+using static Client;
 
 /// <summary>The multiplayer jobs: a dedicated server with peers 3 and 4, a client of a server.</summary>
 public class NetworkTests
 {
-    /// <summary>A fresh game folder whose config file starts with the given lines.</summary>
-    static string Game(string name, string cfg = "")
-    {
-        string d = Path.Combine(Path.GetTempPath(), "brilerio-tests", name), c = Path.Combine(d, "BepInEx", "config");
-        if (Directory.Exists(d)) Directory.Delete(d, true);
-        Directory.CreateDirectory(c);
-        File.WriteAllText(Path.Combine(c, "welnelix.brilerio.cfg"), cfg);
-        return d;
-    }
-    /// <summary>Frames a millisecond apart at least, so the builder threads keep up as they do between real frames.</summary>
-    static void Frames(int n) { for (int i = 0; i < n; i++) { StandInLoop.Frame(1f / 60f); System.Threading.Thread.Sleep(1); } }
     static ZDO At(Vector3 p) => ZDOMan.instance.All.First(z => z.GetPosition() == p);
 
     [Fact]

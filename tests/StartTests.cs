@@ -4,18 +4,13 @@ using BepInEx.Configuration;
 using BrileRio;
 using StandIn;
 using Xunit;
+using static Client;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>The start job: the host loads the plug-in as the loader does, on a client and on a server.</summary>
 public class StartTests
 {
-    static string Game(string name)
-    {
-        string d = Path.Combine(Path.GetTempPath(), "brilerio-tests", name);
-        if (Directory.Exists(d)) Directory.Delete(d, true);
-        return d;
-    }
     static string Cfg(string game) => Path.Combine(game, "BepInEx", "config", "welnelix.brilerio.cfg");
 
     [Fact]

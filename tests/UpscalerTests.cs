@@ -6,19 +6,11 @@ using BrileRio.Upscaler;
 using StandIn;
 using UnityEngine;
 using Xunit;
+using static Client;
 
 /// <summary>The upscaler job: Upscale, its page, adaptive resolution and the FPS counter, in the host on a client.</summary>
 public class UpscalerTests
 {
-    static string Game(string name)
-    {
-        string d = Path.Combine(Path.GetTempPath(), "brilerio-tests", name);
-        if (Directory.Exists(d)) Directory.Delete(d, true);
-        return d;
-    }
-
-    static void Frames(int n, float dt = 1f / 60f) { for (int i = 0; i < n; i++) StandInLoop.Frame(dt); }
-
     [Fact]
     public void UpscaleSaysWhyNothingRunsAndAServerKeepsOnlyItsSettings()
     {

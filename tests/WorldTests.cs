@@ -7,26 +7,11 @@ using BrileRio;
 using StandIn;
 using UnityEngine.Rendering;
 using Xunit;
+using static Client;
 
 /// <summary>Terrain, loading, settings pages, presets and the other mods' compat, through the host.</summary>
 public class WorldTests
 {
-    static string Game(string name)
-    {
-        string d = Path.Combine(Path.GetTempPath(), "brilerio-tests", name);
-        if (Directory.Exists(d)) Directory.Delete(d, true);
-        return d;
-    }
-    /// <summary>A game folder whose config file starts with the given lines.</summary>
-    static string Game(string name, string cfg)
-    {
-        string d = Game(name), c = Path.Combine(d, "BepInEx", "config");
-        Directory.CreateDirectory(c);
-        File.WriteAllText(Path.Combine(c, "welnelix.brilerio.cfg"), cfg);
-        return d;
-    }
-    /// <summary>Frames a millisecond apart at least, so the builder threads keep up as they do between real frames.</summary>
-    static void Frames(int n) { for (int i = 0; i < n; i++) { UnityEngine.StandInLoop.Frame(1f / 60f); System.Threading.Thread.Sleep(1); } }
     static string Src(string file)
     {
         var d = new DirectoryInfo(System.AppContext.BaseDirectory);
