@@ -55,7 +55,7 @@ namespace UnityEngine
         public override string ToString() => $"({Mathf.F(x)}, {Mathf.F(y)})";
     }
 
-    public struct Vector3 : IEquatable<Vector3>
+    public struct Vector3 : IEquatable<Vector3>, IFormattable
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
@@ -87,6 +87,7 @@ namespace UnityEngine
         public override int GetHashCode() => x.GetHashCode() ^ y.GetHashCode() << 2 ^ z.GetHashCode() >> 2;
         public override string ToString() => $"({Mathf.F(x)}, {Mathf.F(y)}, {Mathf.F(z)})";
         public string ToString(string f) => $"({Mathf.F(x, f)}, {Mathf.F(y, f)}, {Mathf.F(z, f)})";
+        public string ToString(string f, IFormatProvider p) => f == null ? ToString() : ToString(f);
     }
 
     public struct Vector4
