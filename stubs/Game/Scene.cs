@@ -135,7 +135,6 @@ public class ZNetScene : MonoBehaviour
             var zdo = v.GetZDO();
             v.ResetZDO();
             Object.Destroy(v.gameObject);
-            zdo.Created = false;
             if (!zdo.Persistent && zdo.IsOwner()) ZDOMan.instance.DestroyZDO(zdo);
             m_instances.Remove(zdo);
         }
