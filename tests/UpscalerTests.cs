@@ -66,6 +66,54 @@ public class UpscalerTests
         Upscale.Active = false;
     }
 
+    /// <summary>Runs body with FSR reported ready on a Direct3D 12 device, as a working renderer library would.</summary>
+    static void WithBackend(System.Action body)
+    {
+        var device = SystemInfo.graphicsDeviceType;
+        var fsr = typeof(UpscalerNative).GetProperty(nameof(UpscalerNative.FsrReady));
+        SystemInfo.graphicsDeviceType = UnityEngine.Rendering.GraphicsDeviceType.Direct3D12;
+        fsr.SetValue(null, true);
+        try { body(); }
+        finally { SystemInfo.graphicsDeviceType = device; fsr.SetValue(null, false); }
+    }
+
+    [Fact]
+    public void MipBiasSharpensTheGamesTexturesWhileABackendRunsButNotTheWeatherModsOwn()
+    {
+        Host.Run("--dir", Game("mipbias"), "--frames", "40", "--mods");
+        var paint = Heightmap.FindHeightmap(Vector3.zero).m_paintMask;
+        var clouds = Host.Manager.GetComponent<WeatherOverhaul.Plugin>().Texture("clouds");
+        Assert.Equal(0f, paint.mipMapBias);
+        WithBackend(() =>
+        {
+            Frames(40);
+            Assert.Equal(Upscale.Backend.FSR, Upscale.Running);
+            Assert.Equal(-0.585f, paint.mipMapBias, 0.001f);
+            Assert.Equal(0f, clouds.mipMapBias);
+            Upscale.Mode.Value = Upscale.Backend.Off;
+            Frames(40);
+            Assert.Equal(0f, paint.mipMapBias);
+        });
+    }
+
+    [Fact]
+    public void UpscaleTakesTheViewHeightOnlyOnceAdaptiveResHandedTheGamesBack()
+    {
+        Host.Run("--dir", Game("handover"), "--frames", "3");
+        AdaptiveRes.On.Value = true;
+        Frames(60, 1f / 30f);
+        Assert.True(UpscaledFrameBuffer.m_targetResolutionVertical < 1080);
+        WithBackend(() =>
+        {
+            Frames(40, 1f / 30f);
+            Assert.Equal(720u, UpscaledFrameBuffer.m_targetResolutionVertical);
+            AdaptiveRes.On.Value = false;
+            Upscale.Mode.Value = Upscale.Backend.Off;
+            Frames(40, 1f / 30f);
+        });
+        Assert.Equal(1080u, UpscaledFrameBuffer.m_targetResolutionVertical);
+    }
+
     [Fact]
     public void BigFpsDrawsItsRateAndMode()
     {

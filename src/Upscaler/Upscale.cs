@@ -3,11 +3,13 @@
  * them everywhere; the component itself is added on clients only. Every frame counts toward the
  * real frame rate; twice a second of unscaled time Tick picks the backend (the chosen one, else
  * Auto's pick), explains in Status why none can run, sizes the 3D view from the quality ratio and
- * dynamic resolution, writes that height into the game's frame buffer and works out frame
- * generation. Settings reach the native side through UpscalerNative's latched setters, so a value
- * is only sent when it changes. While active, LateUpdate issues the native events once a frame.
+ * dynamic resolution, writes that height into the game's frame buffer once AdaptiveRes has handed
+ * it back, biases the textures' mip levels by the same ratio and works out frame generation.
+ * Settings reach the native side through UpscalerNative's latched setters, so a value is only sent
+ * when it changes. While active, LateUpdate issues the native events once a frame.
  */
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using BepInEx.Configuration;
 using HarmonyLib;
@@ -59,6 +61,8 @@ namespace BrileRio.Upscaler
         float since, scale = 1f;
         bool applied, fgTried, fgReady;
         uint saved;
+        /// <summary>Each texture's own mip bias while this one is added to it, so it can be put back.</summary>
+        readonly Dictionary<Texture, float> biased = new Dictionary<Texture, float>();
 
         public static void Init(ConfigFile c)
         {
@@ -187,7 +191,9 @@ namespace BrileRio.Upscaler
             float f = scale / Ratio(Level.Value);
             RenderW = Active ? Mathf.RoundToInt(Screen.width * f) : 0;
             RenderH = Active ? Mathf.RoundToInt(Screen.height * f) : 0;
-            if (fHeight != null && Active)
+            // The game's height is taken over only once AdaptiveRes has handed it back (its scale at 1, or -1 when
+            // it has no counters), so the height saved here is the game's own.
+            if (fHeight != null && Active && (AdaptiveRes.Scale >= 0.999f || AdaptiveRes.Scale < 0f))
             {
                 if (!applied) saved = (uint)fHeight.GetValue(null);
                 applied = true;
@@ -198,9 +204,34 @@ namespace BrileRio.Upscaler
                 fHeight.SetValue(null, saved);
                 applied = false;
             }
+            // Textures sharpen by the render ratio: 1.5 smaller gives a bias of log2(1 / 1.5) = -0.58.
+            MipBias(Active && f < 1f ? (float)Math.Log(f, 2) : 0f);
             UpscalerNative.DlssPreset((int)DlssModel.Value);
             UpscalerNative.SlDynRes(dynamic, RenderW, RenderH);
             FrameGen();
+        }
+
+        /// <summary>Adds bias to the mip bias of every loaded texture but the weather mod's own while it draws sky,
+        /// clouds or fog; 0 puts every texture's own bias back.</summary>
+        void MipBias(float bias)
+        {
+            if (bias == 0f)
+            {
+                foreach (var kv in biased) if (kv.Key) kv.Key.mipMapBias = kv.Value;
+                biased.Clear();
+                return;
+            }
+            bool air = WeatherOverhaulCompat.DrawsAir;
+            foreach (var t in Resources.FindObjectsOfTypeAll<Texture>())
+            {
+                if (air && WeatherOverhaulCompat.IsOwnTexture(t))
+                {
+                    if (biased.Remove(t, out float was)) t.mipMapBias = was;
+                    continue;
+                }
+                if (!biased.TryGetValue(t, out float own)) biased[t] = own = t.mipMapBias;
+                t.mipMapBias = own + bias;
+            }
         }
 
         void FrameGen()

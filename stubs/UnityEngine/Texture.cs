@@ -1,6 +1,7 @@
-// Stands in for the engine's textures: Texture, Texture2D, Texture2DArray, Sprite, Graphics.CopyTexture and NativeArray; pixel data kept as bytes.
+// Stands in for the engine's textures: Texture, Texture2D, Texture2DArray, Sprite, Graphics.CopyTexture, Resources and NativeArray; pixel data kept as bytes.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Unity.Collections;
 
 namespace Unity.Collections
@@ -37,6 +38,7 @@ namespace UnityEngine
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
         public int anisoLevel { get; set; } = 1;
+        public float mipMapBias { get; set; }
         /// <summary>Loaded textures with a mip chain, while mip streaming is on.</summary>
         public static int streamingTextureCount { get { live.RemoveAll(t => t.dead); return QualitySettings.streamingMipmapsActive ? live.FindAll(t => t.mipmapCount > 1).Count : 0; } }
 
@@ -145,6 +147,13 @@ namespace UnityEngine
         public float pixelsPerUnit { get; private set; }
         public static Sprite Create(Texture2D t, Rect r, Vector2 pivot, float pixelsPerUnit)
             => new Sprite { texture = t, rect = r, pivot = new Vector2(pivot.x * r.width, pivot.y * r.height), pixelsPerUnit = pixelsPerUnit, name = t.name };
+    }
+
+    public static class Resources
+    {
+        /// <summary>Every loaded texture and scene component of type T.</summary>
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object
+            => Texture.live.Where(t => !t.dead).Cast<Object>().Concat(Object.FindObjectsByType(typeof(T), FindObjectsInactive.Include, FindObjectsSortMode.None)).OfType<T>().ToArray();
     }
 
     public static class Graphics
