@@ -49,23 +49,6 @@ public class UpscalerTests
         Assert.False(page.Rows.Single(r => r.Label == "Dynamic resolution").Active);
     }
 
-    [Fact]
-    public void AdaptiveResLowersOnSlowFramesAndStaysOffWhileUpscaleIsActive()
-    {
-        Host.Run("--dir", Game("adaptive"), "--frames", "3");
-        AdaptiveRes.On.Value = true;
-        Frames(60, 1f / 30f);
-        Assert.True(AdaptiveRes.Scale < 0.95f);
-        Assert.True(UpscaledFrameBuffer.m_targetResolutionVertical < 1080);
-
-        Host.Manager.GetComponent<Upscale>().enabled = false;
-        Upscale.Active = true;
-        Frames(40, 1f / 30f);
-        Assert.Equal(1f, AdaptiveRes.Scale);
-        Assert.Equal(1080u, UpscaledFrameBuffer.m_targetResolutionVertical);
-        Upscale.Active = false;
-    }
-
     /// <summary>Runs body with FSR reported ready on a Direct3D 12 device, as a working renderer library would.</summary>
     static void WithBackend(System.Action body)
     {
@@ -97,15 +80,19 @@ public class UpscalerTests
     }
 
     [Fact]
-    public void UpscaleTakesTheViewHeightOnlyOnceAdaptiveResHandedTheGamesBack()
+    public void AdaptiveResLowersOnSlowFramesAndHandsTheGamesHeightToTheUpscaler()
     {
-        Host.Run("--dir", Game("handover"), "--frames", "3");
+        Host.Run("--dir", Game("adaptive"), "--frames", "3");
         AdaptiveRes.On.Value = true;
         Frames(60, 1f / 30f);
+        Assert.True(AdaptiveRes.Scale < 0.95f);
         Assert.True(UpscaledFrameBuffer.m_targetResolutionVertical < 1080);
+
+        // AdaptiveRes stays off while the upscaler runs, which takes the height over once the game's is back.
         WithBackend(() =>
         {
             Frames(40, 1f / 30f);
+            Assert.Equal(1f, AdaptiveRes.Scale);
             Assert.Equal(720u, UpscaledFrameBuffer.m_targetResolutionVertical);
             AdaptiveRes.On.Value = false;
             Upscale.Mode.Value = Upscale.Backend.Off;
