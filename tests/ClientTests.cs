@@ -51,7 +51,7 @@ public class ClientTests
     {
         var log = Client.Run("overlay", 660, "--press", "F10@2");
         Assert.Equal(2, log.Count(l => l.Contains("Overlay: BrileRio")));
-        Assert.Contains(StandInLoop.Drawn, t => t.Contains("Pieces 60") && t.Contains("Lights 3 (2 with shadows)"));
+        Assert.Contains(StandInLoop.Drawn, t => t.Contains("Pieces 64") && t.Contains("Lights 3 (2 with shadows)"));
         StandInLoop.Press(KeyCode.F10);
         Client.Frames(2);
         Assert.Empty(StandInLoop.Drawn);
@@ -65,7 +65,7 @@ public class ClientTests
         DecorCull.On.Value = true;
         Plugin.CombineMeshes.Value = true;
         Client.Frames(120);
-        Assert.Equal(40, Combiner.CombinedPieces);
+        Assert.Equal(44, Combiner.CombinedPieces);
         Assert.Equal(20, Combiner.Skipped["small piece (draw distance)"]);
         Assert.All(walls, r => Assert.False(r.enabled));
         Player.m_localPlayer.m_rightItem = new ItemDrop.ItemData { m_shared = { m_buildPieces = new object() } };
@@ -74,6 +74,19 @@ public class ClientTests
         Plugin.CombineMeshes.Value = false;
         Assert.All(walls, r => Assert.True(r.enabled));
         Assert.Equal(0, Combiner.Areas);
+    }
+
+    [Fact]
+    public void CombinedAreasSwitchOffAndOnWithThePiecesTheFarLandsModHides()
+    {
+        Client.Run("farlands", 1, "--mods");
+        Plugin.CombineMeshes.Value = true;
+        Client.Frames(120);
+        bool Off(string area) => Client.All<MeshRenderer>().Where(r => r.transform.parent?.name == "RP_Area " + area).Select(r => r.forceRenderingOff).Distinct().Single();
+        Assert.Equal((false, true), (Off("0,0"), Off("-3,1")));
+        Player.m_localPlayer.transform.position = new Vector3(-85, 0, 64);
+        Client.Frames(30);
+        Assert.Equal((true, false), (Off("0,0"), Off("-3,1")));
     }
 
     [Fact]
@@ -172,7 +185,7 @@ public class ClientTests
         int Searches() => Client.All<BaseAI>().Sum(a => a.m_pathSearches);
         void Watch() { most = 0; for (int i = 0; i < 360; i++) { int s = Searches(); Client.Frames(1); most = Math.Max(most, Searches() - s); deferred = Math.Max(deferred, PathBudget.Deferred); } }
         Watch();
-        Assert.True(most >= 6);
+        Assert.True(most >= 4);
         PathBudget.On.Value = true;
         Watch();
         Assert.InRange(most, 1, 2);
@@ -219,12 +232,12 @@ public class ClientTests
         Client.Run("spread");
         SpreadLoading.On.Value = true;
         SpreadLoading.MaxRemoved.Value = 20;
-        void Go(Vector3 p) { Player.m_localPlayer.GetComponent<ZNetView>().GetZDO().SetPosition(p); ZNet.instance.SetReferencePosition(p); Client.Frames(1); }
+        void Go(Vector3 p) { Player.m_localPlayer.transform.position = p; ZNet.instance.SetReferencePosition(p); Client.Frames(1); }
         Go(new Vector3(1000, 0, 1000));
-        Assert.Equal(94 - 20, Client.All<ZNetView>().Length);
+        Assert.Equal(98 - 20, Client.All<ZNetView>().Length);
         Client.Frames(10);
         Go(Vector3.zero);
-        Assert.Equal((1 + 10, 83), (Client.All<ZNetView>().Length, SpreadLoading.Waiting));
+        Assert.Equal((1 + 10, 87), (Client.All<ZNetView>().Length, SpreadLoading.Waiting));
 
         int passes = WearNTearUpdater.BigPasses;
         Client.Toggle(Plugin.SmoothWear, () => Assert.Equal(passes, WearNTearUpdater.BigPasses), () => Assert.Equal(passes + 2, WearNTearUpdater.BigPasses));

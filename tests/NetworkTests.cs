@@ -109,6 +109,8 @@ public class NetworkTests
         {
             Host.Run("--dir", Game("support", shadow ? "[Shadow mode]\nSettled pieces = true\n" : "[Native systems]\nSkip settled pieces = true\n"), "--frames", "60");
             var pieces = WearNTear.GetAllInstances().Where(w => w).ToList();
+            // The world's pieces stand on the ground or on each other.
+            Assert.Equal(new[] { 40f, 60f, 80f, 100f }, pieces.Select(w => HarmonyLib.Traverse.Create(w).Field<float>("m_support").Value).Distinct().OrderBy(s => s));
             int ran = pieces.Sum(w => w.m_supportUpdates);
             int before = ManualLogSource.Lines.Length;
             StandInWorld.Unload();

@@ -108,6 +108,8 @@ public class Player : Humanoid
     protected override void Awake() { base.Awake(); s_players.Add(this); }
     protected override void OnDestroy() { base.OnDestroy(); s_players.Remove(this); if (m_localPlayer == this) m_localPlayer = null; }
     public static List<Player> GetAllPlayers() => s_players;
+    /// <summary>The owner writes where the player is into its network object each frame, as the game does.</summary>
+    void FixedUpdate() { if (m_nview != null && m_nview.IsOwner()) m_nview.GetZDO().SetPosition(transform.position); }
     public bool IsDead() => m_health <= 0f;
 }
 
@@ -163,7 +165,14 @@ public class WearNTear : MonoBehaviour
     /// <summary>Calls made, for the host to read.</summary>
     public int m_supportUpdates, m_coverUpdates, m_ashUpdates;
 
-    void Awake() => s_allInstances.Add(this);
+    /// <summary>Finds what holds it up, as the game does: the ground under it, and the pieces its box touches.</summary>
+    void Awake()
+    {
+        var box = GetComponent<Renderer>().bounds;
+        m_ground = box.min.y <= 0f;
+        foreach (var w in s_allInstances) if (w && box.Intersects(w.GetComponent<Renderer>().bounds)) AddNeighbour(w);
+        s_allInstances.Add(this);
+    }
     void OnDestroy() => s_allInstances.Remove(this);
     public static List<WearNTear> GetAllInstances() => s_allInstances;
     public void AddNeighbour(WearNTear w) { m_supportWearNTear.Add(w); w.m_supportWearNTear.Add(this); }

@@ -62,8 +62,8 @@ namespace StandIn
         /// <summary>
         /// Options: --server (dedicated server, no graphics device), --frames N (default 120),
         /// --dir DIR (game folder, default ./game), --press KEY@FRAME (repeatable), --no-FILE (leaves a
-        /// native library out of the plug-in folder), --mods (loads the stand-ins of Wire's Shadows, the trader add-on and the
-        /// weather mod first), --hd (loads the stand-in of Badger's HD textures, HD terrain and sky; once loaded it stays findable by type name), --pages (lists the settings pages' rows with their
+        /// native library out of the plug-in folder), --mods (loads the stand-ins of Wire's Shadows, the trader add-on, the
+        /// weather mod and the far-lands mod first), --hd (loads the stand-in of Badger's HD textures, HD terrain and sky; once loaded it stays findable by type name), --pages (lists the settings pages' rows with their
         /// values and active state after the frames). The plug-in stays loaded until the next run; returns the log lines.
         /// </summary>
         public static List<string> Run(params string[] args)

@@ -1,6 +1,6 @@
 // Stand-in for the game's world load: the game's scene objects (network, zones, terrain builder,
 // dungeon database, HUD, lights, grass, updaters, camera), the prefabs of a small world, and its
-// network objects: a village of pieces, creatures (one a boss), ships, floating barrels, crops,
+// network objects: a village of pieces (a few standing on each other), creatures (one a boss), ships, floating barrels, crops,
 // smelters, fires, item drops, locations with dungeon rooms. A client has a local player; a
 // dedicated server has two connected player peers that the host moves.
 using System.Collections.Generic;
@@ -131,6 +131,8 @@ namespace StandIn
             // The world's objects: a village around the spawn point, creatures near and far.
             for (int i = 0; i < 30; i++) Place(i % 3 == 0 ? "wood_pole" : "wood_wall", new Vector3(10 + 2 * (i % 6), 0, 10 + 2 * (i / 6)), ZDO.ObjectType.Solid);
             for (int i = 0; i < 30; i++) Place(i % 3 == 0 ? "wood_pole" : "wood_wall", new Vector3(-90 + 2 * (i % 6), 0, 60 + 2 * (i / 6)), ZDO.ObjectType.Solid);
+            // Walls standing on each other: each holds up the next, with less support the higher it stands.
+            for (int i = 0; i < 4; i++) Place("wood_wall", new Vector3(24, 2 * i, 10), ZDO.ObjectType.Solid);
             for (int i = 0; i < 6; i++) Place("Greyling", new Vector3(5 + i, 0, -5));
             for (int i = 0; i < 6; i++) Place("Greyling", new Vector3(100 + i, 0, 90));
             Place("Eikthyr", new Vector3(110, 0, 100));

@@ -32,7 +32,16 @@ namespace UnityEngine
         public override bool Equals(object o) => o is Object x ? this == x : o is null && dead;
         public override int GetHashCode() => id;
 
-        internal Object Raw() { var o = (Object)MemberwiseClone(); o.id = ++nextId; return o; }
+        /// <summary>A copy of the fields; as the engine does, the copy gets lists of its own with the same items.</summary>
+        internal Object Raw()
+        {
+            var o = (Object)MemberwiseClone(); o.id = ++nextId;
+            for (var t = GetType(); t != typeof(Object); t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(List<>) && f.GetValue(this) != null)
+                        f.SetValue(o, Activator.CreateInstance(f.FieldType, f.GetValue(this)));
+            return o;
+        }
         internal virtual Object CloneObject() => Raw();
         internal virtual void Kill() => dead = true;
 

@@ -257,6 +257,8 @@ namespace UnityEngine
         public void SetMinMax(Vector3 lo, Vector3 hi) { extents = (hi - lo) * .5f; center = lo + extents; }
         public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
         public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
+        /// <summary>Whether the two boxes overlap or touch.</summary>
+        public bool Intersects(Bounds b) => min.x <= b.max.x && max.x >= b.min.x && min.y <= b.max.y && max.y >= b.min.y && min.z <= b.max.z && max.z >= b.min.z;
         /// <summary>The box around these bounds after the matrix moves, turns and scales them.</summary>
         internal Bounds Transformed(Matrix4x4 m)
         {
