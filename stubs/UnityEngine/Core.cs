@@ -38,8 +38,8 @@ namespace UnityEngine
             var o = (Object)MemberwiseClone(); o.id = ++nextId;
             for (var t = GetType(); t != typeof(Object); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(List<>) && f.GetValue(this) != null)
-                        f.SetValue(o, Activator.CreateInstance(f.FieldType, f.GetValue(this)));
+                    if (f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(List<>) && f.GetValue(this) is object items)
+                        f.SetValue(o, Activator.CreateInstance(f.FieldType, items));
             return o;
         }
         internal virtual Object CloneObject() => Raw();
