@@ -227,8 +227,9 @@ internal static class BadgerPreload
             {
                 // A missing tile turns HD Terrain off, as it does itself.
                 Plugin.Log.LogWarning("HD Terrain: a terrain tile couldn't be loaded, so HD Terrain is off (as it does itself).");
-                // The partly filled arrays are not handed to the mod.
+                // The partly filled arrays are not handed to the mod, and are destroyed.
                 ModField("ReplaceTextures", ref a).SetValue(null, false);
+                foreach (var t in new[] { dTex, nTex, dlTex, nlTex }) if (t != null) Object.Destroy(t);
                 yield break;
             }
 

@@ -218,8 +218,9 @@ public class Combiner : MonoBehaviour
                 // The removed piece's last known position is queued only if the area was merged.
                 if (held && c.Root != null) c.Changed.Add(was);
                 c.Pieces.Remove(k);
-                // An emptied chunk is undone and dropped; otherwise it is rebuilt once it settles.
-                if (c.Pieces.Count == 0) { Restore(c); chunks.Remove(key); }
+                // An emptied chunk frees its running job, is undone and dropped; otherwise it is
+                // rebuilt once it settles.
+                if (c.Pieces.Count == 0) { if (c.Job != 0) { RustMeshes.Free(c.Job); c.Job = 0; c.Pending = null; } Restore(c); chunks.Remove(key); }
                 else Dirty(c);
             }
         }
@@ -545,6 +546,8 @@ public class Combiner : MonoBehaviour
             // Only the first LOD group found in a piece's children is used.
             var lod = w.GetComponentInChildren<LODGroup>(true);
             var own = new HashSet<Renderer>();
+            // The piece's LOD group is switched off only when the merge takes all its renderers.
+            bool allTaken = true;
             if (lod != null)
             {
                 var lods = lod.GetLODs();
@@ -562,12 +565,13 @@ public class Combiner : MonoBehaviour
                         // outside the LOD levels.
                         own.Add(r);
                         if (r is MeshRenderer mr && Add(groups, mr, i, toLocal, w, ours)) hide.Add(r);
+                        else allTaken = false;
                     }
                     while (plan.Heights.Count <= i) plan.Heights.Add(new List<float>());
                     plan.Heights[i].Add(lods[i].screenRelativeTransitionHeight / span);
                 }
                 if (lods.Length > levels) levels = lods.Length;
-                plan.LodGroups.Add(lod);
+                if (allTaken) plan.LodGroups.Add(lod);
                 if (lods.Length > 0) withLod.Add((w, lods[lods.Length - 1].renderers, lods.Length));
             }
             // Only active renderers outside the piece's LOD group are taken, at level -1, which

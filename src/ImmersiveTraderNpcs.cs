@@ -141,9 +141,9 @@ internal static class ImmersiveTraderNpcs
         // Falls back to the original search, so callers get results either way.
         if (broken || !Seed()) return Object.FindObjectsByType<T>(sort);
         buf.Clear();
-        // Destroyed components compare equal to null in Unity and are dropped; only those
-        // assignable to T are returned.
-        foreach (var c in live) if (c != null && typeof(T).IsAssignableFrom(c.GetType())) buf.Add(c);
+        // Destroyed components compare equal to null in Unity and are dropped, and, as the search
+        // leaves them out, so are those on inactive objects; only those assignable to T are returned.
+        foreach (var c in live) if (c != null && c.gameObject.activeInHierarchy && typeof(T).IsAssignableFrom(c.GetType())) buf.Add(c);
         var result = new T[buf.Count];
         for (int i = 0; i < buf.Count; i++) result[i] = (T)buf[i];
         Array.Sort(result, (x, y) => x.GetInstanceID().CompareTo(y.GetInstanceID()));

@@ -44,6 +44,10 @@ internal static class LagCompensation
     /// -1 means nothing has been written yet, so the first value skips the 5 ms filter.
     /// </summary>
     private static int lastRtt = -1;
+    /// <summary>
+    /// The player object lastRtt was written for; a new one (after a respawn) is always written.
+    /// </summary>
+    private static Player rttFor;
 
     private static readonly Native.LagTuning Tuning = new Native.LagTuning
     {
@@ -126,15 +130,16 @@ internal static class LagCompensation
     private static void ShareRtt(Player p)
     {
         int rtt = MyRtt();
-        // Changes under 5 ms aren't written. Example: with 80 last written, 83 is skipped and 86
-        // is written.
-        if (lastRtt >= 0 && Mathf.Abs(rtt - lastRtt) < 5) return;
+        // Changes under 5 ms aren't written to the same player. Example: with 80 last written, 83
+        // is skipped and 86 is written.
+        if (lastRtt >= 0 && p == rttFor && Mathf.Abs(rtt - lastRtt) < 5) return;
         ZNetView view = NV(p);
         ZDO zdo = view && view.IsValid() ? view.GetZDO() : null;
         // Only the owner writes. lastRtt stays unchanged, so a later tick tries again.
         if (zdo == null || !view.IsOwner()) return;
         zdo.Set(RttKey, rtt);
         lastRtt = rtt;
+        rttFor = p;
     }
 
     /// <summary>

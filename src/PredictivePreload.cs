@@ -17,8 +17,7 @@ namespace BrileRio;
 internal sealed class PredictivePreload : MonoBehaviour
 {
     /// <summary>
-    /// Seconds between ticks. It is also the divisor that turns one tick's movement into a speed
-    /// per second.
+    /// Seconds between ticks.
     /// </summary>
     private const float Tick = 0.5f;
     /// <summary>
@@ -40,6 +39,10 @@ internal sealed class PredictivePreload : MonoBehaviour
     private ZoneSystem zs;
     private float next;
     private Vector3 lastPos;
+    /// <summary>
+    /// When lastPos was taken; the time since divides the movement into a speed per second.
+    /// </summary>
+    private float lastAt;
     private bool hasLast;
     private Vector2 vel;
     private bool spawnBatchDone;
@@ -108,10 +111,11 @@ internal sealed class PredictivePreload : MonoBehaviour
         if (z.m_locationInstances.Count != known) Snapshot(z);
         Vector3 pos = player.transform.position;
         // Velocity is ground movement per second in x and z, blended half and half with the
-        // previous value. Example: moving 4 units in x during one tick gives 8 per second, and
-        // blended with a previous 0 it stores 4.
-        if (hasLast) vel = Vector2.Lerp(vel, new Vector2(pos.x - lastPos.x, pos.z - lastPos.z) / Tick, 0.5f);
+        // previous value. Example: moving 4 units in x during a half-second tick gives 8 per
+        // second, and blended with a previous 0 it stores 4.
+        if (hasLast) vel = Vector2.Lerp(vel, new Vector2(pos.x - lastPos.x, pos.z - lastPos.z) / (Time.unscaledTime - lastAt), 0.5f);
         lastPos = pos;
+        lastAt = Time.unscaledTime;
         hasLast = true;
         // A speed above 200 units per second is discarded and reset to zero.
         if (vel.magnitude > 200f) vel = Vector2.zero;
@@ -284,6 +288,9 @@ internal sealed class PredictivePreload : MonoBehaviour
         foreach (var h in held.Values) Release(h);
         if (held.Count > 0) Plugin.Log.LogInfo($"Predictive preload: let go of {held.Count} places ({why}).");
         held.Clear();
+        // With nothing held the spawn loading step is over.
+        spawnStep?.End();
+        spawnStep = null;
     }
 
     private void EndWorld()

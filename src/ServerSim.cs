@@ -430,7 +430,10 @@ namespace BrileRio
             static readonly List<ZDO> near = new List<ZDO>(), distant = new List<ZDO>();
             static readonly List<ZDO> keepNear = new List<ZDO>(), keepDistant = new List<ZDO>();
             static readonly List<ZDO> tmpNear = new List<ZDO>(), tmpDistant = new List<ZDO>();
-            static readonly HashSet<ZDO> seen = new HashSet<ZDO>();
+            /// <summary>
+            /// Objects kept (seen) and objects handed to creation (allowed), each taken once.
+            /// </summary>
+            static readonly HashSet<ZDO> seen = new HashSet<ZDO>(), allowed = new HashSet<ZDO>();
 
             private static bool Prefix(ZNetScene __instance)
             {
@@ -439,7 +442,7 @@ namespace BrileRio
                 if (!Running || peers.Count < 2) return true;
                 try
                 {
-                    near.Clear(); distant.Clear(); keepNear.Clear(); keepDistant.Clear(); seen.Clear();
+                    near.Clear(); distant.Clear(); keepNear.Clear(); keepDistant.Clear(); seen.Clear(); allowed.Clear();
                     SimulationDistance sim = ZNet.instance.GetSyncedSimulationDistance();
                     for (int i = 0; i < zones.Count; i++)
                     {
@@ -448,10 +451,11 @@ namespace BrileRio
                         // Zone 0 is the reference position, which the game loads itself, so it is
                         // always allowed; other players must have their whole area loaded first.
                         bool allow = i == 0 || AreaLoaded(zones[i]);
+                        // An object kept for a loading player is still created for a later loaded one.
                         foreach (ZDO z in tmpNear)
-                            if (seen.Add(z)) { keepNear.Add(z); if (allow) near.Add(z); }
+                        { if (seen.Add(z)) keepNear.Add(z); if (allow && allowed.Add(z)) near.Add(z); }
                         foreach (ZDO z in tmpDistant)
-                            if (seen.Add(z)) { keepDistant.Add(z); if (allow) distant.Add(z); }
+                        { if (seen.Add(z)) keepDistant.Add(z); if (allow && allowed.Add(z)) distant.Add(z); }
                     }
                     CreateObjects(__instance, near, distant);
                     // Removal is given the keep lists, which cover every player, so objects of a

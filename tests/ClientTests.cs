@@ -74,6 +74,16 @@ public class ClientTests
         Plugin.CombineMeshes.Value = false;
         Assert.All(walls, r => Assert.True(r.enabled));
         Assert.Equal(0, Combiner.Areas);
+
+        // A far wall whose LOD group draws only a see-through renderer keeps its LOD group on.
+        var glass = walls.Last();
+        var lod = glass.gameObject.AddComponent<LODGroup>();
+        lod.SetLODs(new[] { new LOD(.1f, new Renderer[] { glass }) });
+        glass.sharedMaterials = new[] { new Material(Shader.Find("Custom/Piece")) { name = "glass" } };
+        Plugin.CombineMeshes.Value = true;
+        Client.Frames(120);
+        Assert.True(Combiner.Areas > 0);
+        Assert.True(lod.enabled && glass.enabled);
     }
 
     [Fact]

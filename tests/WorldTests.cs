@@ -227,6 +227,8 @@ public class WorldTests
             var mod = HarmonyLib.AccessTools.TypeByName("NS_HDValheimTextures.HarmonyPatches");
             var replacer = HarmonyLib.Traverse.Create(mod).Field("Mod").Field("TextureReplacer").Field("m_Textures").GetValue<System.Collections.IDictionary>();
             Assert.Equal(4, replacer.Count);
+            // Colour textures are sampled as sRGB, a normal map marked linear as linear data.
+            Assert.Equal((true, false), (((UnityEngine.Texture)replacer["wood"]).isDataSRGB, ((UnityEngine.Texture)replacer["wood_n"]).isDataSRGB));
         }
         finally { UnityEngine.SystemInfo.graphicsDeviceType = device; }
     }

@@ -149,7 +149,7 @@ namespace BrileRio.Upscaler
             if (length - skip < size || size > int.MaxValue) return false;
             // Created with its full level chain so the raw buffer has the same layout as Chain
             // counts.
-            var tex = new Texture2D(w, h, TextureFormat.DXT5, true, !(bool)pLinear.GetValue(item));
+            var tex = new Texture2D(w, h, TextureFormat.DXT5, true, (bool)pLinear.GetValue(item));
             var data = tex.GetRawTextureData<byte>();
             // Confirms Unity's buffer matches the counted layout before any bytes are written.
             if (data.Length != size) { UnityEngine.Object.Destroy(tex); return false; }

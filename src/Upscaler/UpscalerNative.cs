@@ -398,11 +398,12 @@ namespace BrileRio.Upscaler
                 // C:\Game\BepInEx\plugins\Mod give
                 // ..\..\..\BepInEx\plugins\Mod\BravilorUpscaler.dll. Unescaping turns %20 back into
                 // spaces.
-                string rel = Uri.UnescapeDataString(baseUri.MakeRelativeUri(new Uri(path)).ToString())
+                var relUri = baseUri.MakeRelativeUri(new Uri(path));
+                string rel = Uri.UnescapeDataString(relUri.ToString())
                     .Replace('/', Path.DirectorySeparatorChar);
-                // On another drive MakeRelativeUri yields an absolute path, which is rejected so
-                // that route is skipped.
-                return Path.IsPathRooted(rel) ? null : rel;
+                // On another drive or host MakeRelativeUri yields an absolute URI or a rooted path,
+                // which is rejected so that route is skipped.
+                return relUri.IsAbsoluteUri || Path.IsPathRooted(rel) ? null : rel;
             }
             catch { return null; }
         }

@@ -39,6 +39,7 @@ namespace UnityEngine
         public TextureWrapMode wrapMode { get; set; }
         public int anisoLevel { get; set; } = 1;
         public float mipMapBias { get; set; }
+        public bool isDataSRGB { get; protected set; }
         /// <summary>Loaded textures with a mip chain, while mip streaming is on.</summary>
         public static int streamingTextureCount { get { live.RemoveAll(t => t.dead); return QualitySettings.streamingMipmapsActive ? live.FindAll(t => t.mipmapCount > 1).Count : 0; } }
 
@@ -94,7 +95,7 @@ namespace UnityEngine
     {
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height, format, mipChain, false) { }
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear) => Make(width, height, 1, format, mipChain);
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear) { Make(width, height, 1, format, mipChain); isDataSRGB = !linear; }
 
         byte[] Pixels()
         {
@@ -131,7 +132,7 @@ namespace UnityEngine
     public class Texture2DArray : Texture
     {
         public int depth => data.Length;
-        public Texture2DArray(int width, int height, int depth, TextureFormat format, bool mipChain, bool linear) => Make(width, height, depth, format, mipChain);
+        public Texture2DArray(int width, int height, int depth, TextureFormat format, bool mipChain, bool linear) { Make(width, height, depth, format, mipChain); isDataSRGB = !linear; }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
             if (updateMipmaps) foreach (var d in data) BuildMips(d);

@@ -94,7 +94,7 @@ namespace NS_HDValheimTextures
         public void GetCustomTextures() => custom.Clear();
         public void LoadBundleTexture(CBDirectoryItem item, BundleStream bundle, ref int replaced, TextureType type, string label)
         {
-            var tex = new Texture2D(item.Width, item.Height, TextureFormat.DXT5, true, !item.Linear) { name = item.Name };
+            var tex = new Texture2D(item.Width, item.Height, TextureFormat.DXT5, true, item.Linear) { name = item.Name };
             var data = tex.GetRawTextureData<byte>();
             NativeArray<byte>.Copy(bundle.Read(item), 0, data, 0, data.Length);
             tex.Apply(false, true);
