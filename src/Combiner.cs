@@ -546,10 +546,10 @@ public class Combiner : MonoBehaviour
             // Only the first LOD group found in a piece's children is used.
             var lod = w.GetComponentInChildren<LODGroup>(true);
             var own = new HashSet<Renderer>();
-            // The piece's LOD group is switched off only when the merge takes all its renderers.
-            bool allTaken = true;
             if (lod != null)
             {
+                // The piece's LOD group is switched off only when the merge takes all its renderers.
+                bool allTaken = true;
                 var lods = lod.GetLODs();
                 // The LOD group's world size, at least 0.5, divides the transition heights so they
                 // are relative to the piece. Example: size 4 at scale 1.5 gives span 6, and a

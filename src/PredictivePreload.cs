@@ -300,8 +300,6 @@ internal sealed class PredictivePreload : MonoBehaviour
         if (zs && statLoaded > 0)
             Plugin.Log.LogInfo($"Predictive preload: {statLoaded} places loaded ahead, {statReleased} let go, at most {statPeak} held at once.");
         ReleaseAll("left the world");
-        spawnStep?.End();
-        spawnStep = null;
         zs = null;
         known = -1;
         hasLast = false;
