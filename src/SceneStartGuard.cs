@@ -43,7 +43,7 @@ internal static class SceneStartGuard
             if (m == null)
                 Plugin.Log.LogWarning("World objects guard: ZNetScene.Awake not found; not guarded.");
             else
-                h.Patch(m, prefix: new HarmonyMethod(typeof(SceneStartGuard), nameof(WrapAll)) { priority = 800 },
+                h.Patch(m, prefix: new HarmonyMethod(typeof(SceneStartGuard), nameof(WrapAll)) { priority = Priority.First },
                     finalizer: new HarmonyMethod(typeof(SceneStartGuard), nameof(AwakeFinalizer)));
 
             // Also wrap at the main menu, so other mods' scene patches are

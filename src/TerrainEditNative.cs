@@ -21,7 +21,7 @@ namespace BrileRio
             try
             {
                 h.Patch(AccessTools.Method(typeof(TerrainComp), "ApplyToHeightmap"),
-                    prefix: new HarmonyMethod(typeof(TerrainEditNative), nameof(Prefix)) { priority = 200 });
+                    prefix: new HarmonyMethod(typeof(TerrainEditNative), nameof(Prefix)) { priority = Priority.Low });
             }
             catch (Exception e)
             {

@@ -210,7 +210,7 @@ namespace BrileRio
             var vel = hasLast ? (pos - lastPos) / 0.5f : Vector3.zero;
             lastPos = pos; hasLast = true;
             // Ask where we are going: while you travel the server builds ahead, locally builds less.
-            var anchor = vel.sqrMagnitude > 4 ? pos + vel.normalized * 64 * 3 : pos;
+            var anchor = vel.sqrMagnitude > 4 ? pos + vel.normalized * ZoneSystem.c_ZoneSize * 3 : pos;
             var center = ZoneSystem.GetZone(anchor);
 
             var pkg = new ZPackage();
