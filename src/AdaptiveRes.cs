@@ -52,8 +52,8 @@ namespace BrileRio
         private float next;
 
         /// <summary>
-        /// Reads uint.MaxValue when the field is missing (-1 cast to uint) or reading fails, so
-        /// that value means unknown; failed writes are ignored.
+        /// Reads uint.MaxValue when the field is missing or reading fails, so that value means
+        /// unknown; failed writes are ignored.
         /// </summary>
         private static uint Target
         {
@@ -61,7 +61,7 @@ namespace BrileRio
             {
                 try
                 {
-                    return (uint)(fTarget != null ? (int)(uint)fTarget.GetValue(null) : -1);
+                    return fTarget != null ? (uint)fTarget.GetValue(null) : uint.MaxValue;
                 }
                 catch
                 {

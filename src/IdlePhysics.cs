@@ -46,7 +46,7 @@ public static class IdlePhysics
 		if (NearPlayers.SqrDistance(t.position) < d * d) return false;
 		if (body.isKinematic) return false;
 		// A squared value under 0.04 means under 0.2 m/s and under 0.2 rad/s.
-		return body.IsSleeping() ? true : body.linearVelocity.sqrMagnitude < 0.04f && body.angularVelocity.sqrMagnitude < 0.04f;
+		return body.IsSleeping() || body.linearVelocity.sqrMagnitude < 0.04f && body.angularVelocity.sqrMagnitude < 0.04f;
 	}
 
 	private static void Note()

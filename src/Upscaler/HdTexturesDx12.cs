@@ -158,7 +158,7 @@ namespace BrileRio.Upscaler
             var done = 0;
             while (done < size)
             {
-                var read = fs.Read(chunk, 0, (int)Math.Min((long)chunk.Length, size - done));
+                var read = fs.Read(chunk, 0, (int)Math.Min(chunk.Length, size - done));
                 // A short file destroys the half-filled texture and falls back to the mod's
                 // loader.
                 if (read <= 0) { UnityEngine.Object.Destroy(tex); return false; }

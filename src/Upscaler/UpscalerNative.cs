@@ -153,7 +153,7 @@ namespace BrileRio.Upscaler
         public static int FgWhy() {
             if (!Loaded) return 0;
             // Only the skip reason is used; the interval and the prepared flag are discarded.
-            rup_fg_debug(out int why, out float i, out int p);
+            rup_fg_debug(out int why, out _, out _);
             return why;
         }
 
@@ -362,13 +362,11 @@ namespace BrileRio.Upscaler
                 System.Reflection.TypeAttributes.Public |
                 System.Reflection.TypeAttributes.Abstract |
                 System.Reflection.TypeAttributes.Sealed);
-            // The dll argument becomes the P/Invoke module name. FamANDAssem (2) combined with
-            // Family (4) gives 6, which is Public, so the later GetMethod call with default
-            // binding finds the method.
+            // The dll argument becomes the P/Invoke module name. The method is public, so the
+            // later GetMethod call with default binding finds it.
             var method = type.DefinePInvokeMethod(
                 "rup_abi_version", dll,
-                System.Reflection.MethodAttributes.FamANDAssem |
-                System.Reflection.MethodAttributes.Family |
+                System.Reflection.MethodAttributes.Public |
                 System.Reflection.MethodAttributes.Static |
                 System.Reflection.MethodAttributes.PinvokeImpl,
                 System.Reflection.CallingConventions.Standard,
