@@ -91,8 +91,8 @@ namespace BrileRio
                                                      {
                                                          Character = ai.GetComponent<Character>()
                                                      });
-                    Character f = acc.Character;
-                    if (f != null && !f.IsBoss() && !ai.IsAlerted()
+                    Character character = acc.Character;
+                    if (character != null && !character.IsBoss() && !ai.IsAlerted()
                         && NearPlayers.SqrDistance(ai.transform.position) > far)
                     {
                         skipped++;

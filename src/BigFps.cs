@@ -91,17 +91,17 @@ public class BigFps : MonoBehaviour
         // never shrinks.
         var prev = GUI.matrix;
         GUI.matrix = Matrix4x4.Scale(new Vector3(scale, scale, 1f));
-        var a = big.CalcSize(new GUIContent(fpsText));
-        var b2 = small.CalcSize(new GUIContent(modeText));
+        var fpsSize = big.CalcSize(new GUIContent(fpsText));
+        var modeSize = small.CalcSize(new GUIContent(modeText));
         // The panel adds 18 units of padding on each side of the wider line; the second line is
         // pulled up 4 units so the two sit closer.
-        float w = Mathf.Max(a.x, b2.x) + 36f;
-        float h = a.y + b2.y + 22f;
+        float w = Mathf.Max(fpsSize.x, modeSize.x) + 36f;
+        float h = fpsSize.y + modeSize.y + 22f;
         const float left = 24f;
         const float top = 120f;
         GUI.DrawTexture(new Rect(left, top, w, h), panel);
-        GUI.Label(new Rect(left + 18f, top + 8f, a.x, a.y), fpsText, big);
-        GUI.Label(new Rect(left + 18f, top + 8f + a.y - 4f, b2.x, b2.y), modeText, small);
+        GUI.Label(new Rect(left + 18f, top + 8f, fpsSize.x, fpsSize.y), fpsText, big);
+        GUI.Label(new Rect(left + 18f, top + 8f + fpsSize.y - 4f, modeSize.x, modeSize.y), modeText, small);
         GUI.matrix = prev;
     }
 }

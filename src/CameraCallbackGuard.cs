@@ -50,7 +50,7 @@ internal static class CameraCallbackGuard
         }
     }
 
-    private static readonly List cull = new List(), pre = new List(), post = new List();
+    private static readonly EventCache cull = new EventCache(), pre = new EventCache(), post = new EventCache();
 
     private static bool PreCull(Camera cam) => Run(Camera.onPreCull, cam, cull);
     private static bool PreRender(Camera cam) => Run(Camera.onPreRender, cam, pre);
@@ -59,14 +59,14 @@ internal static class CameraCallbackGuard
     /// <summary>
     /// Cache for one event: src is the delegate that the array was split from.
     /// </summary>
-    private sealed class List
+    private sealed class EventCache
     {
         public Delegate src;
         public Camera.CameraCallback[] calls = new Camera.CameraCallback[0];
     }
 
     /// <summary>The original runs only when this returns true, so nothing is ever called twice.</summary>
-    private static bool Run(Camera.CameraCallback d, Camera cam, List l)
+    private static bool Run(Camera.CameraCallback d, Camera cam, EventCache l)
     {
         if (d == null) return true; // nothing to call: the original handles it
         if (d != l.src) // rebuilt only when the event's list changes

@@ -92,13 +92,13 @@ namespace BrileRio
 
       var instances = WearNTear.GetAllInstances();
       int cast = 0, visible = 0, renderers = 0;
-      foreach (var r2 in Object.FindObjectsByType<Renderer>(FindObjectsSortMode.None))
+      foreach (var rend in Object.FindObjectsByType<Renderer>(FindObjectsSortMode.None))
       {
-        if (!r2.enabled) continue;
+        if (!rend.enabled) continue;
         renderers++;
-        if (!r2.isVisible) continue;
+        if (!rend.isVisible) continue;
         visible++;
-        if (r2.shadowCastingMode != ShadowCastingMode.Off) cast++;
+        if (rend.shadowCastingMode != ShadowCastingMode.Off) cast++;
       }
       int lights = 0, shadowed = 0;
       foreach (var l in Object.FindObjectsByType<Light>(FindObjectsSortMode.None))

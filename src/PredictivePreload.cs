@@ -36,7 +36,7 @@ internal sealed class PredictivePreload : MonoBehaviour
     /// </summary>
     private const int StartsPerTick = 12;
 
-    private ZoneSystem zs;
+    private ZoneSystem zoneSystem;
     private float next;
     private Vector3 lastPos;
     /// <summary>
@@ -74,7 +74,7 @@ internal sealed class PredictivePreload : MonoBehaviour
     /// </summary>
     private ZoneSystem.ZoneLocation[] locs = new ZoneSystem.ZoneLocation[0];
     private float[] xs = new float[0];
-    private float[] zs_ = new float[0];
+    private float[] zs = new float[0];
     private float[] eta = new float[0];
     private readonly float[] noSeeds = new float[0];
 
@@ -91,12 +91,12 @@ internal sealed class PredictivePreload : MonoBehaviour
         Player player = Player.m_localPlayer;
         if (!z || !player)
         {
-            if (zs && !z) EndWorld();
+            if (zoneSystem && !z) EndWorld();
             return;
         }
         // A different ZoneSystem means a different world, so the old world's held assets and state
         // are dropped before the new one is adopted.
-        if (z != zs) { EndWorld(); zs = z; }
+        if (z != zoneSystem) { EndWorld(); zoneSystem = z; }
         // The loading step is checked every frame, not only on ticks.
         if (spawnStep != null) UpdateSpawnStep();
         if (Time.unscaledTime < next) return;
@@ -121,7 +121,7 @@ internal sealed class PredictivePreload : MonoBehaviour
         if (vel.magnitude > 200f) vel = Vector2.zero;
         int n = locs.Length;
         // A nonzero return ends the tick with nothing started or released.
-        if (Native.PredictEta(new Vector2(pos.x, pos.z), vel, noSeeds, noSeeds, 0, 0f, xs, zs_, n, Tuning, eta) != 0) return;
+        if (Native.PredictEta(new Vector2(pos.x, pos.z), vel, noSeeds, noSeeds, 0, 0f, xs, zs, n, Tuning, eta) != 0) return;
         var best = new Dictionary<SoftReferenceableAssets.AssetID, (float eta, ZoneSystem.ZoneLocation loc)>();
         for (int i = 0; i < n; i++)
         {
@@ -199,7 +199,7 @@ internal sealed class PredictivePreload : MonoBehaviour
         {
             locs = new ZoneSystem.ZoneLocation[n];
             xs = new float[n];
-            zs_ = new float[n];
+            zs = new float[n];
             eta = new float[n];
         }
         foreach (var inst in z.m_locationInstances.Values)
@@ -211,14 +211,14 @@ internal sealed class PredictivePreload : MonoBehaviour
             bool ok = loc != null && loc.m_enable && loc.m_prefab.IsValid;
             locs[i] = ok ? loc : null;
             xs[i] = inst.m_position.x;
-            zs_[i] = inst.m_position.z;
+            zs[i] = inst.m_position.z;
             i++;
         }
         for (; i < locs.Length; i++)
         {
             locs[i] = null;
             // Tail slots get far coordinates and a null place, and the null is what Step skips.
-            xs[i] = zs_[i] = 1e9f;
+            xs[i] = zs[i] = 1e9f;
         }
     }
 
@@ -297,10 +297,10 @@ internal sealed class PredictivePreload : MonoBehaviour
     {
         // Statistics are logged only when a world was tracked and something was loaded, then they
         // are reset with the rest.
-        if (zs && statLoaded > 0)
+        if (zoneSystem && statLoaded > 0)
             Plugin.Log.LogInfo($"Predictive preload: {statLoaded} places loaded ahead, {statReleased} let go, at most {statPeak} held at once.");
         ReleaseAll("left the world");
-        zs = null;
+        zoneSystem = null;
         known = -1;
         hasLast = false;
         vel = Vector2.zero;

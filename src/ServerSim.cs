@@ -214,17 +214,17 @@ namespace BrileRio
                 // only count toward the total.
                 long server = ZNet.instance.GetServerPeer().m_uid;
                 long mine = ZDOMan.GetSessionID();
-                int nearby = 0, mineCount = 0, theirs = 0;
+                int nearby = 0, onServer = 0, onThisPc = 0;
                 foreach (KeyValuePair<ZDO, ZNetView> it in Instances(ZNetScene.instance))
                 {
                     if (it.Key == null) continue;
                     nearby++;
                     long o = it.Key.GetOwner();
-                    if (o == server) mineCount++;
-                    else if (o == mine) theirs++;
+                    if (o == server) onServer++;
+                    else if (o == mine) onThisPc++;
                 }
-                Plugin.Log.LogInfo($"Server simulation (this player): server runs {mineCount} of " +
-                    $"{nearby} nearby objects, this PC {theirs}.");
+                Plugin.Log.LogInfo($"Server simulation (this player): server runs {onServer} of " +
+                    $"{nearby} nearby objects, this PC {onThisPc}.");
             }
             if (!Dedicated) return;
 
@@ -375,19 +375,19 @@ namespace BrileRio
 
                 // the objects the server knows around the first player: how many exist, how many
                 // are created, how many sit in a zone not yet ready for them
-                List<ZDO> near2 = new List<ZDO>(), far = new List<ZDO>();
+                List<ZDO> nearObjects = new List<ZDO>(), far = new List<ZDO>();
                 // Finds the objects around the reference zone using the full synced distance, so
                 // the far list is filled here too.
-                ZDOMan.instance.FindSectorObjects(centre, ZNet.instance.GetSyncedSimulationDistance(), near2, far);
+                ZDOMan.instance.FindSectorObjects(centre, ZNet.instance.GetSyncedSimulationDistance(), nearObjects, far);
                 int created = 0, zoneWait = 0;
-                foreach (ZDO z in near2)
+                foreach (ZDO z in nearObjects)
                 {
                     if (z.Created) created++;
                     // Counts objects whose sector is not ready yet for their type.
                     if (!zs.IsZoneReadyForType(z.GetSector(), z.Type)) zoneWait++;
                 }
                 // The average uses integer division and shows 0 when no sorted pass ran.
-                Plugin.Log.LogInfo($"Server simulation objects: near player 1 the server knows {near2.Count} (+{far.Count} distant), created {created}, zone not ready for {zoneWait}; " +
+                Plugin.Log.LogInfo($"Server simulation objects: near player 1 the server knows {nearObjects.Count} (+{far.Count} distant), created {created}, zone not ready for {zoneWait}; " +
                     $"spread loading on {SpreadLoading.On.Value}, waiting {SpreadLoading.Waiting}; calls in the last minute: create-destroy {cdoCalls}, sorted creation {sortedCalls}, create object {createCalls} ({createNull} failed); in the sorted pass the area was not loaded {sortedAreaNotLoaded}x, objects handed in {(sortedCalls > 0 ? sortedNearSum / sortedCalls : 0)} on average; zones total {Traverse.Create(zs).Field("m_zones").GetValue<System.Collections.ICollection>()?.Count}.");
                 cdoCalls = sortedCalls = createCalls = createNull = sortedAreaNotLoaded = 0;
                 sortedNearSum = 0;

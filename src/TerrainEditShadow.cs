@@ -86,7 +86,7 @@ namespace BrileRio
                 var heightsArr = heights.ToArray();
                 if (heightsArr.Length != mh.Length) { Skip($"grid sizes differ ({heightsArr.Length} vs {mh.Length})"); return; }
 
-                int st1 = Native.TerrainEditHeights(heightsArr, mh, ld, sd);
+                int heightStatus = Native.TerrainEditHeights(heightsArr, mh, ld, sd);
                 var cleared = clearedMask.GetPixels32();
                 byte[] mask = null;
                 if (cleared.Length == mp.Length)
@@ -99,9 +99,9 @@ namespace BrileRio
                     }
                     if (Native.TerrainEditPaint(mask, mp, pt) != 0) mask = null;
                 }
-                if (st1 != 0)
+                if (heightStatus != 0)
                 {
-                    Plugin.Log.LogWarning($"Shadow (terrain edits): native call failed ({st1}) on tile {Tile(__instance)}");
+                    Plugin.Log.LogWarning($"Shadow (terrain edits): native call failed ({heightStatus}) on tile {Tile(__instance)}");
                     return;
                 }
                 __state = new Shadow { heights = heightsArr, mask = mask };

@@ -249,9 +249,9 @@ namespace BrileRio.Upscaler
 
         static IEnumerator Load()
         {
-            var mMod = fMod.GetValue(null);
-            var replacer = fReplacer.GetValue(mMod);
-            var hud = fHud.GetValue(mMod);
+            var mod = fMod.GetValue(null);
+            var replacer = fReplacer.GetValue(mod);
+            var hud = fHud.GetValue(mod);
             // The notice is shown and a frame drawn before the slow scan starts.
             mEnableHud.Invoke(hud, null);
             yield return new WaitForEndOfFrame();
@@ -267,7 +267,7 @@ namespace BrileRio.Upscaler
             // The labels appear in the log and are passed to the mod's loader.
             var sources = new[] { ("main", (string)fMainPath.GetValue(replacer)), ("material override", (string)fOverridePath.GetValue(replacer)) };
             long bytesTotal = 0, bytesDone = 0;
-            var rendered1 = new List<(int w, int h, long len)>();
+            var sizes = new List<(int w, int h, long len)>();
             var hasReader = pName != null && pWidth != null && pHeight != null && pLinear != null && pOffset != null && fTextures != null;
             foreach (var source in sources)
             {
@@ -280,7 +280,7 @@ namespace BrileRio.Upscaler
                         {
                             var ln = Convert.ToInt64(pLength.GetValue(item));
                             bytesTotal += ln;
-                            if (hasReader) rendered1.Add(((int)pWidth.GetValue(item), (int)pHeight.GetValue(item), ln));
+                            if (hasReader) sizes.Add(((int)pWidth.GetValue(item), (int)pHeight.GetValue(item), ln));
                         }
             }
             // The size cap the whole set is loaded with; without the direct reader everything loads at
@@ -288,7 +288,7 @@ namespace BrileRio.Upscaler
             var estimate = bytesTotal;
             // Without the reader the estimate stays at the full byte total and no texture is
             // dropped.
-            var safeCap = hasReader ? PickCap(rendered1, out estimate) : int.MaxValue;
+            var safeCap = hasReader ? PickCap(sizes, out estimate) : int.MaxValue;
             if (hasReader)
                 Status = safeCap == int.MaxValue
                     ? string.Format("Full size ({0:0.0} GB).", bytesTotal / 1073741824.0)
@@ -349,10 +349,10 @@ namespace BrileRio.Upscaler
                 step.End();
             }
             // Back to the game's own steps once every bundle is read.
-            var r2 = new object[] { replaced };
+            var customArgs = new object[] { replaced };
             // The count goes in and comes back through the argument array.
-            mLoadCustom.Invoke(replacer, r2);
-            replaced = (int)r2[0];
+            mLoadCustom.Invoke(replacer, customArgs);
+            replaced = (int)customArgs[0];
             Plugin.Log.LogInfo(string.Format("HD Valheim Textures (DirectX 12): loaded {0} replacement textures ({1} one size down or more) in {2:0.0} s.", replaced, smaller, clock.Elapsed.TotalSeconds));
             // The armor setup and the menu's own textures last, as the other mod does.
             mArmor.Invoke(null, null);
