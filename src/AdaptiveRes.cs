@@ -21,7 +21,7 @@ namespace BrileRio
     /// alone entirely while an upscaler is on: this and the upscaler are alternatives.</summary>
     public class AdaptiveRes : MonoBehaviour
     {
-        /// <summary>USER-FACING BEHAVIOR: measure the graphics card's time each half second and shrink or grow
+        /// <summary>Measures the graphics card's time each half second and shrinks or grows
         /// the 3D rendering resolution toward the target: where GPU-bound.</summary>
         public static ConfigEntry<bool> On;
 
