@@ -218,9 +218,9 @@ public class Combiner : MonoBehaviour
                 // The removed piece's last known position is queued only if the area was merged.
                 if (held && c.Root != null) c.Changed.Add(was);
                 c.Pieces.Remove(k);
-                // An emptied chunk frees its running job, is undone and dropped; otherwise it is
+                // An emptied chunk is undone, its running job freed, and dropped; otherwise it is
                 // rebuilt once it settles.
-                if (c.Pieces.Count == 0) { if (c.Job != 0) { RustMeshes.Free(c.Job); c.Job = 0; c.Pending = null; } Restore(c); chunks.Remove(key); }
+                if (c.Pieces.Count == 0) { Restore(c); chunks.Remove(key); }
                 else Dirty(c);
             }
         }
@@ -254,9 +254,8 @@ public class Combiner : MonoBehaviour
             if (near && !c.Real)
             {
                 c.Real = true;
-                // A running native job is abandoned so its result is never applied to an area that
-                // now shows real pieces.
-                if (c.Job != 0) { RustMeshes.Free(c.Job); c.Job = 0; c.Pending = null; }
+                // Restore abandons a running native job, so its result is never applied to an area
+                // that now shows real pieces.
                 Restore(c);
             }
             else if (!near && c.Real) { c.Real = false; Dirty(c); }
@@ -673,7 +672,6 @@ public class Combiner : MonoBehaviour
         foreach (var kv in chunks)
         {
             var c = kv.Value;
-            if (c.Job != 0) { RustMeshes.Free(c.Job); c.Job = 0; c.Pending = null; }
             Restore(c);
         }
         RustMeshes.Summary();
@@ -691,10 +689,11 @@ public class Combiner : MonoBehaviour
     /// Undoes Apply. It re-enables the hidden renderers and reports each to the compat layer,
     /// passes on changed spots only if a merged root existed, re-enables the pieces' LOD groups,
     /// and destroys the merged meshes and root. On an area with nothing merged it only clears its
-    /// lists.
+    /// lists. A native job still running for the area is freed first, so it is never applied.
     /// </summary>
     static void Restore(Chunk c)
     {
+        if (c.Job != 0) { RustMeshes.Free(c.Job); c.Job = 0; c.Pending = null; }
         foreach (var r in c.Hidden) if (r != null) { r.enabled = true; WiresShadowsCompat.HandedBack(r); }
         c.Hidden.Clear();
         if (c.Changed.Count > 0) { if (c.Root != null) WiresShadowsCompat.PiecesChanged(c.Changed); c.Changed.Clear(); }
